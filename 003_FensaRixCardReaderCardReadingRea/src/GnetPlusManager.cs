@@ -5,7 +5,6 @@ using System.Text;
 using System.Timers;
 using FensaRix.CardReader.CardReading.CardStandard;
 using FensaRix.CardReader.CardReading.Event;
-using FensaRix.CardReader.CardReading.Exception;
 using FensaRix.CardReader.CardReading.Extra;
 using FensaRix.CardReader.CardReading.Log;
 

@@ -6,7 +6,6 @@ using FensaRix.CardReader.CardReading.Event;
 using FensaRix.CardReader.CardReading.Log;
 using FensaRix.CardReader.CardReading.CardStandard;
 using System.Runtime.InteropServices;
-using FensaRix.CardReader.CardReading.Vingcard;
 
 namespace FensaRix.CardReader.CardReading.Reader.Omnikey
 {

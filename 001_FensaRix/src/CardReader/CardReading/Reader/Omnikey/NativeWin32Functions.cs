@@ -9,6 +9,16 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
 
         internal const string WinSCardDll = "winscard.dll";
 
+        internal const int S_SUCCESS = 0;
+
+        internal const int SCARD_W_REMOVED_CARD = unchecked((int)0x80100069);
+
+        internal const uint SCARD_STATE_UNAWARE = 0x00000000;
+
+        internal const uint SCARD_STATE_EMPTY = 0x00000010;
+
+        internal const uint SCARD_STATE_PRESENT = 0x00000020;
+
         internal const int SCARD_SCOPE_USER = 0;
 
         internal const int SCARD_RESET_CARD = 1;

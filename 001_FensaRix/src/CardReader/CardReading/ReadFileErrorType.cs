@@ -1,0 +1,9 @@
+namespace FensaRix.CardReader.CardReading
+{
+    public enum ReadFileErrorType
+    {
+        ApplicationNotFound,
+        AuthenticationFailed,
+        ReadFailed,
+    }
+}
