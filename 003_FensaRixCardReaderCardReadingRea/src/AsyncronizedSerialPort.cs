@@ -22,6 +22,7 @@ namespace FensaRix.CardReader.CardReading.Extra
     {
         private readonly SerialPort Port;
         private Thread ReadThread;
+        private volatile bool Reading;
 
         public event EventHandler OnDataRead;
 
@@ -71,6 +72,7 @@ namespace FensaRix.CardReader.CardReading.Extra
             {
                 Port.ReadTimeout = 100;
                 Port.Open();
+                Reading = true;
                 ReadThread = new Thread(ReadLoop) { IsBackground = true };
                 ReadThread.Start();
             });
@@ -78,7 +80,17 @@ namespace FensaRix.CardReader.CardReading.Extra
 
         public void Close(object mutex)
         {
-            RunAndPulse(mutex, delegate { Port.Close(); });
+            RunAndPulse(mutex, delegate
+            {
+                // The read thread ends before the port closes: a read still waiting on the closed
+                // descriptor would otherwise take the bytes of the next port opened under its number.
+                Reading = false;
+                if (ReadThread != null)
+                {
+                    ReadThread.Join();
+                }
+                Port.Close();
+            });
         }
 
         public void Write(byte[] buffer, int offset, int count)
@@ -108,7 +120,7 @@ namespace FensaRix.CardReader.CardReading.Extra
         private void ReadLoop()
         {
             byte[] buffer = new byte[256];
-            while (Port.IsOpen)
+            while (Reading)
             {
                 int count;
                 try

@@ -1,0 +1,288 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FensaRix.CardReader.CardReading;
+using FensaRix.CardReader.CardReading.CardStandard;
+using FensaRix.CardReader.CardReading.Event;
+using FensaRix.CardReader.CardReading.Reader.GigaTms;
+using Xunit;
+
+namespace FensaRix.Selvovan.Reader.Tests
+{
+    /// <summary>
+    /// socat's pseudo-terminal pair, its near end linked as /dev/ttyUSB&lt;n&gt;, with the GnetPlus
+    /// stand-in (stubs/gnetplus) on its far end, watching its own card file. Mono opens the port
+    /// only with stubs/gnetplus/libptymodem.so preloaded (test.sh does this).
+    /// </summary>
+    public sealed class GnetPlusStandIn : IDisposable
+    {
+        private static readonly string StubDir =
+            Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs", "gnetplus"));
+
+        public readonly string Port;
+        public readonly string CardFile;
+        private readonly string Far;
+        private readonly Process Socat;
+        private Process Reader;
+
+        public GnetPlusStandIn()
+        {
+            string[] taken = Directory.GetFiles("/dev", "ttyUSB*");
+            int n = 90;
+            while (taken.Contains("/dev/ttyUSB" + n))
+            {
+                n++;
+            }
+            this.Port = "/dev/ttyUSB" + n;
+            this.Far = Path.Combine(Path.GetTempPath(), "sir-gnet-test-far" + n);
+            this.CardFile = Path.Combine(Path.GetTempPath(), "sir-gnet-test" + n + ".card");
+            File.Delete(this.CardFile);
+            this.Socat = Process.Start("socat", "pty,raw,echo=0,link=" + this.Port + " pty,raw,echo=0,link=" + this.Far);
+            for (int i = 0; i < 50 && !(File.Exists(this.Port) && File.Exists(this.Far)); i++)
+            {
+                Thread.Sleep(100);
+            }
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(StubDir, "gnetplus-standin"), this.Far);
+            info.UseShellExecute = false;
+            info.EnvironmentVariables["SIR_STUB_CARD"] = this.CardFile;
+            this.Reader = Process.Start(info);
+        }
+
+        /// <summary>
+        /// Stops the stand-in; the port stays, as when a reader is unplugged behind a serial cable.
+        /// </summary>
+        public void StopReader()
+        {
+            this.Reader.Kill();
+            this.Reader.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            foreach (Process p in new[] { this.Reader, this.Socat })
+            {
+                if (!p.HasExited)
+                {
+                    p.Kill();
+                    p.WaitForExit();
+                }
+            }
+            File.Delete(this.CardFile);
+            File.Delete(this.Port);
+            File.Delete(this.Far);
+        }
+    }
+
+    /// <summary>
+    /// The GnetPlus reader jobs through GnetPlusManager against the stand-in: the search, the
+    /// Reader menu's commands and a Mifare Classic read. Every event is queued as a line of text.
+    /// </summary>
+    public class GnetPlusStandInTests : IClassFixture<GnetPlusStandIn>, ICardReadingManager
+    {
+        private const string Card =
+            "classic\nuid 11223344\n" +
+            "sector 1 A0A1A2A3A4A5\nblock 1 0 0F0E0D0C0B0A09080706050403020100\nblock 1 2 000102030405060708090A0B0C0D0E0F\n" +
+            "sector 2 B0B1B2B3B4B5\n";
+
+        private readonly GnetPlusStandIn StandIn;
+        private readonly BlockingCollection<string> Events = new BlockingCollection<string>();
+        private ICardHandle Handle;
+
+        public GnetPlusStandInTests(GnetPlusStandIn standIn)
+        {
+            this.StandIn = standIn;
+        }
+
+        private GnetPlusManager NewManager()
+        {
+            GnetPlusManager manager = new GnetPlusManager(true);
+            manager.OnGnetPlusComEvent += delegate (object s, EventArgs e)
+            {
+                EventComPort c = (EventComPort)e;
+                this.Events.Add(c.Type + " " + c.ComPort + " " + c.Speed);
+            };
+            manager.OnGnetPlusReaderEvent += delegate (object s, EventArgs e)
+            {
+                EventReader r = (EventReader)e;
+                this.Events.Add(r.ReaderInfo == null ? r.EventType.ToString() : r.EventType + " " + r.ReaderInfo);
+            };
+            manager.SetListener(this);
+            return manager;
+        }
+
+        /// <summary>
+        /// The search as it starts with the last device from the registry.
+        /// </summary>
+        private GnetPlusManager Connect(GnetPlusStandIn standIn)
+        {
+            GnetPlusManager manager = this.NewManager();
+            manager.AutoStart(standIn.Port, 19200);
+            this.Expect("ReaderFound " + standIn.Port + " 19200");
+            return manager;
+        }
+
+        /// <summary>
+        /// Waits for the expected event; returns it, or all events seen instead.
+        /// </summary>
+        private string Await(string expected)
+        {
+            List<string> seen = new List<string>();
+            string e;
+            while (this.Events.TryTake(out e, 5000))
+            {
+                if (e == expected)
+                {
+                    return e;
+                }
+                seen.Add(e);
+            }
+            return "not seen; got: " + string.Join(", ", seen);
+        }
+
+        private void Expect(string expected)
+        {
+            Assert.Equal(expected, this.Await(expected));
+        }
+
+        [Fact]
+        public void SearchFindsTheReaderOnTheListedPorts()
+        {
+            GnetPlusManager manager = this.NewManager();
+            manager.AutoStart();
+            this.Expect("ReaderFound " + this.StandIn.Port + " 19200");
+            Assert.True(manager.IsReaderConnected());
+            manager.Stop(true);
+        }
+
+        [Fact]
+        public void TestReaderReportsTheReaderAlive()
+        {
+            GnetPlusManager manager = this.Connect(this.StandIn);
+            manager.TestReader(false);
+            this.Expect("ReaderAlive");
+            manager.Stop(true);
+        }
+
+        [Fact]
+        public void RequestReaderInfoReportsTheVersionText()
+        {
+            GnetPlusManager manager = this.Connect(this.StandIn);
+            manager.RequestReaderInfo();
+            this.Expect("ReaderInfo GNetPlus stand-in 1.0");
+            manager.Stop(true);
+        }
+
+        [Fact]
+        public void ClearReaderKeysReportsKeysDeleted()
+        {
+            GnetPlusManager manager = this.Connect(this.StandIn);
+            manager.ClearReaderKeys();
+            this.Expect("KeysDeleted");
+            manager.Stop(true);
+        }
+
+        [Fact]
+        public void TestReaderFailsWhenTheReaderIsGone()
+        {
+            using (GnetPlusStandIn standIn = new GnetPlusStandIn())
+            {
+                GnetPlusManager manager = this.Connect(standIn);
+                standIn.StopReader();
+                manager.TestReader(false);
+                this.Expect("ReaderAliveTestFailed");
+                Assert.False(manager.IsReaderConnected());
+                manager.Stop(true);
+            }
+        }
+
+        /// <summary>
+        /// The reader lacks the sector's key at first: the read saves the given key to it and
+        /// retries, and later reads of that sector need no key.
+        /// </summary>
+        [Fact]
+        public void CardIsDetectedSelectedAndReadWithTheKeySavedToTheReader()
+        {
+            GnetPlusManager manager = this.Connect(this.StandIn);
+            manager.ResetReading(null);
+            this.Expect("CardDetectionOn");
+            File.WriteAllText(this.StandIn.CardFile, Card);
+            this.Expect("CardDetected");
+
+            manager.SelectCard();
+            this.Expect("CardSelected 11223344");
+            manager.ReadBlock(this.Handle, 1, 2, new MifareKey(new byte[] { 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 }));
+            this.Expect("BlockRead 1:2 00-01-02-03-04-05-06-07-08-09-0A-0B-0C-0D-0E-0F");
+
+            manager.SelectCard();
+            this.Expect("CardSelected 11223344");
+            manager.ReadBlock(this.Handle, 1, 0, null);
+            this.Expect("BlockRead 1:0 0F-0E-0D-0C-0B-0A-09-08-07-06-05-04-03-02-01-00");
+
+            File.Delete(this.StandIn.CardFile);
+            this.Expect("CardRemoved");
+            manager.Stop(true);
+        }
+
+        /// <summary>
+        /// Without a key, or with a key the card refuses, a sector the reader can't open is an
+        /// authentication error.
+        /// </summary>
+        [Fact]
+        public void SectorWithoutTheRightKeyIsAnAuthenticationError()
+        {
+            GnetPlusManager manager = this.Connect(this.StandIn);
+            File.WriteAllText(this.StandIn.CardFile, Card);
+            manager.SelectCard();
+            this.Expect("CardSelected 11223344");
+            manager.ReadBlock(this.Handle, 2, 0, null);
+            this.Expect("AuthenticationError 2:0");
+            manager.ReadBlock(this.Handle, 2, 0, new MifareKey(new byte[] { 1, 2, 3, 4, 5, 6 }));
+            this.Expect("AuthenticationError 2:0");
+            File.Delete(this.StandIn.CardFile);
+            manager.Stop(true);
+        }
+
+        void ICardReadingManager.ReaderEvent_CardSelected(IReader reader, ICardHandle cardHandler)
+        {
+            this.Handle = cardHandler;
+            this.Events.Add("CardSelected " + cardHandler.GetMifareId().ToString("X8"));
+        }
+
+        void ICardReadingManager.ReaderEvent_BlockRead(IReader reader, int sectorId, int blockId, byte[] data)
+        {
+            this.Events.Add("BlockRead " + sectorId + ":" + blockId + " " + BitConverter.ToString(data));
+        }
+
+        void ICardReadingManager.ReaderEvent_CardDetected(IReader reader)
+        {
+            this.Events.Add("CardDetected");
+        }
+
+        void ICardReadingManager.ReaderEvent_CardRemoved(IReader reader)
+        {
+            this.Events.Add("CardRemoved");
+        }
+
+        void ICardReadingManager.ReaderEvent_ButtonPressed(IReader reader)
+        {
+        }
+
+        void ICardReadingManager.ReaderEvent_AuthenticationError(IReader reader, int sectorId, int blockId)
+        {
+            this.Events.Add("AuthenticationError " + sectorId + ":" + blockId);
+        }
+
+        void ICardReadingManager.ReaderEvent_ReadProcessing(IReader reader, string processingInfo)
+        {
+        }
+
+        void ICardReadingManager.ReaderEvent_ReadError(IReader reader, ReadError errorType)
+        {
+            this.Events.Add("ReadError " + errorType);
+        }
+    }
+}
