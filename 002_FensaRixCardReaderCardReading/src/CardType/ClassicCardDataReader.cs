@@ -7,8 +7,9 @@ namespace FensaRix.CardReader.CardReading.CardType
     /// <summary>
     /// What the Mifare Classic data readers share. A reader knows its card by its 2-byte
     /// application id in the MAD (MAD1: sector 0 read with the public MAD key A0A1A2A3A4A5; block 1
-    /// bytes 2-15 and block 2 bytes 0-15 hold the ids of sectors 1 to 15, low byte first). Its data
-    /// fills blocks 0-2 of the sectors carrying that id, in sector order, read with its own key A.
+    /// bytes 2-15 and block 2 bytes 0-15 hold the ids of sectors 1 to 15, low byte first; the CRC in
+    /// block 1 byte 0 is not checked). Its data fills blocks 0-2 of the sectors carrying that id,
+    /// in sector order, read with its own key A.
     /// </summary>
     public abstract class ClassicCardDataReader : ICardDataReader
     {

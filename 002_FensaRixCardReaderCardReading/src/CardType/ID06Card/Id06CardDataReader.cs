@@ -4,7 +4,7 @@ namespace FensaRix.CardReader.CardReading.CardType.ID06Card
 {
     /// <summary>
     /// Reads ID06 cards (Mifare Classic). MAD application id 0x5106; data sectors read with key A
-    /// 49443036 4B41 ("ID06KA"). Data, 201 bytes in 13 blocks: company name 32, organisation
+    /// 494430364B41 ("ID06KA"). Data, 201 bytes in 13 blocks: company name 32, organisation
     /// number 16, given name 32, surname 32, phone number 16, relative's name 32, relative's phone
     /// number 16, card number 16, expiry date 8 (yyyyMMdd), high version 1, low version 1.
     /// </summary>
