@@ -5,8 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using FensaRix.CardReader.CardReading;
 using FensaRix.CardReader.CardReading.CardStandard;
+using FensaRix.CardReader.CardReading.CardType.ID06Card;
 using FensaRix.CardReader.CardReading.Event;
 using FensaRix.CardReader.CardReading.Reader.GigaTms;
 using Xunit;
@@ -20,7 +22,7 @@ namespace FensaRix.Selvovan.Reader.Tests
     /// </summary>
     public sealed class GnetPlusStandIn : IDisposable
     {
-        private static readonly string StubDir =
+        internal static readonly string StubDir =
             Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs", "gnetplus"));
 
         public readonly string Port;
@@ -213,12 +215,12 @@ namespace FensaRix.Selvovan.Reader.Tests
             this.Expect("CardDetected");
 
             manager.SelectCard();
-            this.Expect("CardSelected 11223344");
+            this.Expect("CardSelected 44332211");
             manager.ReadBlock(this.Handle, 1, 2, new MifareKey(new byte[] { 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 }));
             this.Expect("BlockRead 1:2 00-01-02-03-04-05-06-07-08-09-0A-0B-0C-0D-0E-0F");
 
             manager.SelectCard();
-            this.Expect("CardSelected 11223344");
+            this.Expect("CardSelected 44332211");
             manager.ReadBlock(this.Handle, 1, 0, null);
             this.Expect("BlockRead 1:0 0F-0E-0D-0C-0B-0A-09-08-07-06-05-04-03-02-01-00");
 
@@ -237,13 +239,36 @@ namespace FensaRix.Selvovan.Reader.Tests
             GnetPlusManager manager = this.Connect(this.StandIn);
             File.WriteAllText(this.StandIn.CardFile, Card);
             manager.SelectCard();
-            this.Expect("CardSelected 11223344");
+            this.Expect("CardSelected 44332211");
             manager.ReadBlock(this.Handle, 2, 0, null);
             this.Expect("AuthenticationError 2:0");
             manager.ReadBlock(this.Handle, 2, 0, new MifareKey(new byte[] { 1, 2, 3, 4, 5, 6 }));
             this.Expect("AuthenticationError 2:0");
             File.Delete(this.StandIn.CardFile);
             manager.Stop(true);
+        }
+
+        /// <summary>
+        /// The card reading manager reads an ID06 card through the GnetPlus reader, saving the
+        /// card's keys to the reader, as it does through the PC/SC reader.
+        /// </summary>
+        [Fact]
+        public void Id06CardIsReadThroughCardReadingManager()
+        {
+            GnetPlusManager gnet = this.Connect(this.StandIn);
+            CardReadingManager manager = new CardReadingManager(false);
+            TaskCompletionSource<EventArgs> result = new TaskCompletionSource<EventArgs>();
+            manager.OnCardRead += (sender, e) => result.TrySetResult(e);
+            manager.OnReadError += (sender, e) => result.TrySetResult(e);
+            manager.Reader = gnet;
+            File.Copy(Path.Combine(GnetPlusStandIn.StubDir, "..", "cards", "id06.card"), this.StandIn.CardFile, true);
+
+            Assert.True(result.Task.Wait(15000), "no read event");
+            Id06Card card = Assert.IsType<Id06Card>(Assert.IsType<EventCardRead>(result.Task.Result).Card);
+            Assert.Equal(0x4D3C2B1AL, card.GetMifareId());
+            Assert.Equal("Bygg och Montage AB|Anna|Svensson|ID06-0001234", card.CompanyName + "|" + card.GivenName + "|" + card.Surname + "|" + card.CardNumber);
+            File.Delete(this.StandIn.CardFile);
+            gnet.Stop(true);
         }
 
         void ICardReadingManager.ReaderEvent_CardSelected(IReader reader, ICardHandle cardHandler)

@@ -9,6 +9,8 @@
  * with ACK (06) or NACK (15): 00 poll, 01 version (its text), 3F event mode, 20 request,
  * 21 anticollision (the uid), 22 select (SAK), 23 authenticate [60 sector] with the key the
  * reader holds for the sector, 2B save key [60 sector key], 24 read [block of the sector].
+ * The uid goes out as the reader's serial number, last byte first (select takes it back in that
+ * order), so the program gets the same card id as from the PC/SC reader.
  * The key store starts empty. A card is on the reader while the card file (SIR_STUB_CARD,
  * default /tmp/sir-card.card) exists; in event mode its coming and going is sent as the event
  * 12 'I' / 12 'R'.
@@ -75,6 +77,17 @@ static void send_frame(unsigned char cmd, const unsigned char *data, int len)
     }
 }
 
+/* The card's uid, last byte first. */
+static void serial_number(unsigned char *out)
+{
+    int i;
+
+    for (i = 0; i < card.uid_len; i++)
+    {
+        out[i] = card.uid[card.uid_len - 1 - i];
+    }
+}
+
 static int card_present(void)
 {
     return access(card_path, F_OK) == 0;
@@ -83,7 +96,9 @@ static int card_present(void)
 static void handle(unsigned char cmd, const unsigned char *data, int len)
 {
     int sector;
+    unsigned char sn[7];
 
+    serial_number(sn);
     switch (cmd)
     {
     case 0x00:
@@ -110,13 +125,13 @@ static void handle(unsigned char cmd, const unsigned char *data, int len)
     case 0x21:
         if (card.uid_len > 0 && card_present())
         {
-            send_frame(ACK, card.uid, card.uid_len);
+            send_frame(ACK, sn, card.uid_len);
             return;
         }
         break;
     case 0x22:
-        /* The uid, zero-padded to 8 bytes. */
-        if (card.uid_len > 0 && len >= card.uid_len && memcmp(data, card.uid, card.uid_len) == 0)
+        /* The serial number, zero-padded to 8 bytes. */
+        if (card.uid_len > 0 && len >= card.uid_len && memcmp(data, sn, card.uid_len) == 0)
         {
             unsigned char sak = 0x08;
             card_selected = 1;
