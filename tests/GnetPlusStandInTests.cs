@@ -29,7 +29,7 @@ namespace FensaRix.Selvovan.Reader.Tests
         public readonly string CardFile;
         private readonly string Far;
         private readonly Process Socat;
-        private Process Reader;
+        private readonly Process Reader;
 
         public GnetPlusStandIn()
         {
