@@ -3,40 +3,9 @@ namespace FensaRix.CardReader.CardReading.CardType.PivCard
     /// <summary>
     /// A PIV card: the holder's name and the card number.
     /// </summary>
-    public class PivCard : ICard
+    public class PivCard : BasicCard
     {
-        public string CardNumber;
-        public string GivenName;
-        public string Surname;
-        public long MifareId;
-        public byte[] RawData;
-
-        public string GetSurName()
-        {
-            return this.Surname;
-        }
-
-        public string GetGivenName()
-        {
-            return this.GivenName;
-        }
-
-        public string GetCardNumber()
-        {
-            return this.CardNumber;
-        }
-
-        public long GetMifareId()
-        {
-            return this.MifareId;
-        }
-
-        public byte[] GetRawData()
-        {
-            return this.RawData;
-        }
-
-        public string GetTypeString()
+        public override string GetTypeString()
         {
             return "PIV";
         }
