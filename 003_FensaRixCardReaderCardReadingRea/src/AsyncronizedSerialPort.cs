@@ -80,12 +80,14 @@ namespace FensaRix.CardReader.CardReading.Extra
 
         public void Close(object mutex)
         {
+            // Called from a data handler, the read thread is in no read and ends when it returns.
+            bool fromReadThread = Thread.CurrentThread == ReadThread;
             RunAndPulse(mutex, delegate
             {
                 // The read thread ends before the port closes: a read still waiting on the closed
                 // descriptor would otherwise take the bytes of the next port opened under its number.
                 Reading = false;
-                if (ReadThread != null)
+                if (ReadThread != null && !fromReadThread)
                 {
                     ReadThread.Join();
                 }
