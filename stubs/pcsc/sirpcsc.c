@@ -133,7 +133,7 @@ static intptr_t contexts[64];       /* established contexts, 0 = free slot */
 static int cancelled[64];
 static intptr_t next_context = 0x5c000;
 
-static struct { uint32_t handle; unsigned placement; } conns[32];
+static struct { uint32_t handle; unsigned placement; } conns[256];
 static uint32_t next_handle = 0x10001;
 
 /* Card placement, as last seen. */
@@ -700,7 +700,7 @@ static int context_index(intptr_t ctx)
 
 static int conn_index(uint32_t handle)
 {
-    for (int i = 0; handle && i < 32; i++)
+    for (int i = 0; handle && i < 256; i++)
         if (conns[i].handle == handle)
             return i;
     return -1;
@@ -787,10 +787,14 @@ EXPORT int32_t SCardConnect(intptr_t context, const char *reader, uint32_t share
     pthread_mutex_lock(&lock);
     int32_t rc = SCARD_S_SUCCESS;
     int slot;
-    for (slot = 0; slot < 32 && conns[slot].handle; slot++)
-        ;
     observe();
-    if (context_index(context) < 0 || !card_handle || !active_protocol || slot == 32)
+    for (slot = 0; slot < 256 && conns[slot].handle; slot++)
+        ;
+    /* The program leaves some connections open; those to lifted cards make room. */
+    for (int i = 0; slot == 256 && i < 256; i++)
+        if (conns[i].placement != placement)
+            slot = i;
+    if (context_index(context) < 0 || !card_handle || !active_protocol || slot == 256)
         rc = SCARD_E_INVALID_HANDLE;
     else if (!reader || strcmp(reader, READER_NAME) || !reader_present())
         rc = SCARD_E_UNKNOWN_READER;
