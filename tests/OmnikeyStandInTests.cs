@@ -26,6 +26,8 @@ namespace FensaRix.Selvovan.Reader.Tests
         private readonly string CardPath = Path.Combine(Path.GetTempPath(), "sir-test-" + Guid.NewGuid().ToString("N") + ".card");
         private readonly CardMan Reader = new CardMan();
         private readonly Listener Events = new Listener();
+        private readonly string OldCard = Environment.GetEnvironmentVariable("SIR_STUB_CARD");
+        private readonly string OldReader = Environment.GetEnvironmentVariable("SIR_STUB_PCSC_READER");
 
         public OmnikeyStandInTests()
         {
@@ -38,6 +40,8 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             this.Reader.ReleaseReader();
             File.Delete(this.CardPath);
+            Environment.SetEnvironmentVariable("SIR_STUB_CARD", this.OldCard);
+            Environment.SetEnvironmentVariable("SIR_STUB_PCSC_READER", this.OldReader);
         }
 
         [Fact]
