@@ -279,8 +279,9 @@ static void load_card(const char *path)
             card.random_uid = 1, ok = 1;
         else if (n == 2 && !strcasecmp(tok[0], "uid"))
         {
-            card.uid_len = parse_hex(tok[1], card.uid, 7);
-            ok = card.uid_len == 4 || card.uid_len == 7;
+            int len = parse_hex(tok[1], card.uid, 7);
+            ok = len == 4 || len == 7;
+            card.uid_len = ok ? len : 0;
         }
         else if (n == 3 && !strcasecmp(tok[0], "sector") && sscanf(tok[1], "%u", &a) == 1 && a < 16)
             ok = card.has_key[a] = parse_hex(tok[2], card.key_a[a], 6) == 6;
