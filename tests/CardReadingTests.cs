@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using FensaRix.CardReader.CardReading;
 using FensaRix.CardReader.CardReading.CardStandard;
@@ -15,12 +17,14 @@ using FensaRix.CardReader.CardReading.CardType.TemporaryCard;
 using FensaRix.CardReader.CardReading.CardType.UnknownCard;
 using FensaRix.CardReader.CardReading.CardType.Valtti;
 using FensaRix.CardReader.CardReading.Event;
+using FensaRix.CardReader.CardReading.Reader.Omnikey;
 using Xunit;
 
 namespace FensaRix.Selvovan.Reader.Tests
 {
     /// <summary>
-    /// CardReadingManager with its card data readers, reading the card files of stubs/cards.
+    /// CardReadingManager with its card data readers, reading the card files of stubs/cards on the
+    /// Omnikey stand-in.
     /// </summary>
     public class CardReadingTests
     {
@@ -65,20 +69,38 @@ namespace FensaRix.Selvovan.Reader.Tests
         }
 
         /// <summary>
-        /// Places the card on a reader as the program has it and returns the first read or error
-        /// event.
+        /// Places the card file on the Omnikey stand-in (stubs/pcsc) and returns the first read or
+        /// error event of CardReadingManager reading it through CardMan.
         /// </summary>
         private static EventArgs Read(string cardFile, bool enableCscs)
         {
-            CardReadingManager manager = new CardReadingManager(false) { EnableCscsSupport = enableCscs };
-            TaskCompletionSource<EventArgs> result = new TaskCompletionSource<EventArgs>();
-            manager.OnCardRead += (sender, e) => result.TrySetResult(e);
-            manager.OnReadError += (sender, e) => result.TrySetResult(e);
-            CardFileReader reader = new CardFileReader(CardFilePath(cardFile));
-            manager.Reader = reader;
-            manager.ReaderEvent_CardDetected(reader);
-            Assert.True(result.Task.Wait(15000), "no read event");
-            return result.Task.Result;
+            string cardPath = Path.Combine(Path.GetTempPath(), "sir-test-" + Guid.NewGuid().ToString("N") + ".card");
+            string oldCard = Environment.GetEnvironmentVariable("SIR_STUB_CARD");
+            Environment.SetEnvironmentVariable("SIR_STUB_CARD", cardPath);
+            Environment.SetEnvironmentVariable("SIR_STUB_PCSC_READER", "1");
+            CardMan reader = new CardMan();
+            try
+            {
+                CardReadingManager manager = new CardReadingManager(false) { EnableCscsSupport = enableCscs };
+                TaskCompletionSource<EventArgs> result = new TaskCompletionSource<EventArgs>();
+                manager.OnCardRead += (sender, e) => result.TrySetResult(e);
+                manager.OnReadError += (sender, e) => result.TrySetResult(e);
+                Assert.Equal(CardMan.ConnectReaderResult.ReaderConnected, reader.ConnectReader());
+                manager.Reader = reader;
+                Thread.Sleep(500);
+
+                // A link keeps the card's images (@path) beside it.
+                Process link = Process.Start("ln", "-s " + CardFilePath(cardFile) + " " + cardPath);
+                link.WaitForExit();
+                Assert.True(result.Task.Wait(20000), "no read event");
+                return result.Task.Result;
+            }
+            finally
+            {
+                reader.ReleaseReader();
+                File.Delete(cardPath);
+                Environment.SetEnvironmentVariable("SIR_STUB_CARD", oldCard);
+            }
         }
 
         private static string CardFilePath(string name)
@@ -123,146 +145,6 @@ namespace FensaRix.Selvovan.Reader.Tests
                 fields.AddRange(new[] { card.GetTypeString(), card.GetGivenName(), card.GetSurName(), card.GetCardNumber() });
             }
             return string.Join("|", fields);
-        }
-    }
-
-    /// <summary>
-    /// Test double of a PC/SC reader with one card on it, answering from a card file in the shared
-    /// format (stubs/cards): Mifare Classic blocks under their sector's key A, DESFire files under
-    /// their application's AES key.
-    /// </summary>
-    internal class CardFileReader : IReader, IDesfireReader, ICardHandle
-    {
-        private readonly bool Desfire;
-        private readonly byte[] Uid;
-        private readonly bool RandomUid;
-        private readonly Dictionary<int, string> SectorKeys = new Dictionary<int, string>();
-        private readonly Dictionary<string, byte[]> Blocks = new Dictionary<string, byte[]>();
-        private readonly Dictionary<uint, string> AppKeys = new Dictionary<uint, string>();
-        private readonly Dictionary<string, Tuple<string, byte[]>> Files = new Dictionary<string, Tuple<string, byte[]>>();
-        private ICardReadingManager Listener;
-        private byte[] SentUid;
-        private uint? Application;
-
-        public CardFileReader(string path)
-        {
-            foreach (string line in File.ReadAllLines(path))
-            {
-                string[] w = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (w.Length == 0)
-                {
-                    continue;
-                }
-                switch (w[0].ToLowerInvariant())
-                {
-                    case "desfire": this.Desfire = true; break;
-                    case "uid": this.Uid = Bytes(w[1]); break;
-                    case "random-uid": this.RandomUid = true; break;
-                    case "sector": this.SectorKeys[int.Parse(w[1])] = w[2].ToUpperInvariant(); break;
-                    case "block": this.Blocks[w[1] + ":" + w[2]] = Bytes(w[3]); break;
-                    case "app": this.AppKeys[Convert.ToUInt32(w[1], 16)] = w[2].ToUpperInvariant(); break;
-                    case "file":
-                        byte[] data = w[4].StartsWith("@") ? File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(path), w[4].Substring(1))) : Bytes(w[4]);
-                        this.Files[Convert.ToUInt32(w[1], 16) + ":" + Convert.ToByte(w[2], 16)] = Tuple.Create(w[3].ToLowerInvariant(), data);
-                        break;
-                }
-            }
-        }
-
-        private static byte[] Bytes(string hex)
-        {
-            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
-        }
-
-        private static long ToId(byte[] uid)
-        {
-            long id = 0;
-            for (int i = uid.Length - 1; i >= 0; i--)
-            {
-                id = (id << 8) | uid[i];
-            }
-            return id;
-        }
-
-        public bool IsMultipleEmulationModesSupported => false;
-        public void SetListener(ICardReadingManager listener) => this.Listener = listener;
-        public int ReleaseReader() => 0;
-        public bool IsReaderConnected() => true;
-        public bool IsRequestingExtraTimeout() => false;
-        public bool DoSpecialReading(ICardDataReader reader, ICardHandle cardHandle) => false;
-        public IDesfireReader CreateDesfireReader(ICardHandle cardHandle) => this;
-        public ICardHandle SetMifareEmulationMode(ExpectedCardReaderMifareEmulationMode mode) => null;
-        public void ResetReading(ICardHandle cardHandle) => this.Application = null;
-
-        public void SelectCard()
-        {
-            this.SentUid = this.RandomUid ? new byte[] { 0x08, (byte)DateTime.Now.Ticks, 0x5A, 0xA5 } : this.Uid;
-            this.Listener.ReaderEvent_CardSelected(this, this);
-        }
-
-        public void ReadBlock(ICardHandle cardHandler, int sectorId, int blockId, MifareKey key)
-        {
-            if (key != null && this.SectorKeys.TryGetValue(sectorId, out string sectorKey) && sectorKey == BitConverter.ToString(key.Key).Replace("-", ""))
-            {
-                this.Blocks.TryGetValue(sectorId + ":" + blockId, out byte[] data);
-                this.Listener.ReaderEvent_BlockRead(this, sectorId, blockId, data ?? new byte[16]);
-            }
-            else
-            {
-                this.Listener.ReaderEvent_AuthenticationError(this, sectorId, blockId);
-            }
-        }
-
-        public long GetMifareId() => ToId(this.SentUid);
-        public MifareType GetMifareType() => this.Desfire ? MifareType.Desfire : MifareType.Mifare;
-        public MifareSize GetMifareSize() => this.SentUid.Length == 4 ? MifareSize.FourBytes : MifareSize.Plus;
-
-        public SelectApplicationAndAuthenticateResult SelectApplicationAndAuthenticate(uint application_id, byte key_number, byte[] key)
-        {
-            this.Application = null;
-            if (!this.AppKeys.TryGetValue(application_id, out string appKey))
-            {
-                return SelectApplicationAndAuthenticateResult.ApplicationNotFound;
-            }
-            if (key_number != 0 || appKey != BitConverter.ToString(key).Replace("-", ""))
-            {
-                return SelectApplicationAndAuthenticateResult.AutenticationFailed;
-            }
-            this.Application = application_id;
-            return SelectApplicationAndAuthenticateResult.Success;
-        }
-
-        private Tuple<string, byte[]> FindFile(byte fileId)
-        {
-            this.Files.TryGetValue(this.Application + ":" + fileId, out Tuple<string, byte[]> file);
-            return this.Application == null ? null : file;
-        }
-
-        public FileSettingsInfo GetFileSettings(byte file_id)
-        {
-            Tuple<string, byte[]> file = this.FindFile(file_id);
-            return file == null ? null : new FileSettingsInfo { Length = file.Item2.Length };
-        }
-
-        public List<byte> ReadFile(byte file_id, int file_length, bool encrypted)
-        {
-            Tuple<string, byte[]> file = this.FindFile(file_id);
-            if (file == null || (file.Item1 == "enc") != encrypted || file_length > file.Item2.Length)
-            {
-                return null;
-            }
-            return file.Item2.Take(file_length).ToList();
-        }
-
-        public bool ClearAuthentication()
-        {
-            this.Application = null;
-            return true;
-        }
-
-        public long? ReadRandomUid(ReadRandomUidData data)
-        {
-            return this.SelectApplicationAndAuthenticate(data.ApplicationId, data.KeyNumber, data.Key) == SelectApplicationAndAuthenticateResult.Success ? ToId(this.Uid) : (long?)null;
         }
     }
 }

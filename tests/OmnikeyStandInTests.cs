@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using FensaRix.CardReader.CardReading;
 using FensaRix.CardReader.CardReading.CardStandard;
-using FensaRix.CardReader.CardReading.CardType.ID06Card;
-using FensaRix.CardReader.CardReading.CardType.IPafCard;
 using FensaRix.CardReader.CardReading.Event;
 using FensaRix.CardReader.CardReading.Reader.Omnikey;
 using Xunit;
@@ -107,34 +105,6 @@ namespace FensaRix.Selvovan.Reader.Tests
             Assert.Equal(SelectApplicationAndAuthenticateResult.AuthenticateFailed, driver.SelectApplicationAndAuthenticate(0xF51230, 0, new byte[16]));
             Assert.Null(driver.ReadFile(1, 20, false));
             Assert.Equal(SelectApplicationAndAuthenticateResult.SelectApplicationFailed, driver.SelectApplicationAndAuthenticate(0xF51231, 0, Bytes(DesfireKey)));
-        }
-
-        /// <summary>
-        /// Card files of stubs/cards read by CardReadingManager through CardMan when placed.
-        /// </summary>
-        [Theory]
-        [InlineData("id06.card", typeof(Id06Card), 0x4D3C2B1AL)]
-        [InlineData("ipaf-random-uid.card", typeof(IpafCard), 0xF7E5D4C3B2A104L)]
-        public void CardReadingManagerReadsAPlacedCardFile(string cardFile, Type cardType, long uid)
-        {
-            CardReadingManager manager = new CardReadingManager(false);
-            List<EventArgs> results = new List<EventArgs>();
-            manager.OnCardRead += (sender, e) => { lock (results) results.Add(e); };
-            manager.OnReadError += (sender, e) => { lock (results) results.Add(e); };
-            this.ConnectAndStartDetection();
-            manager.Reader = this.Reader;
-
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "cards")))
-            {
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            }
-            File.Copy(Path.Combine(dir, "stubs", "cards", cardFile), this.CardPath);
-
-            Assert.True(SpinWait.SpinUntil(() => { lock (results) return results.Count > 0; }, 20000), "no read event");
-            ICard card = Assert.IsType<EventCardRead>(results[0]).Card;
-            Assert.IsType(cardType, card);
-            Assert.Equal(uid, card.GetMifareId());
         }
 
         private void PlaceCard(params string[] lines)
