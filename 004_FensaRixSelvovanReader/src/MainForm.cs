@@ -896,7 +896,7 @@ namespace FensaRix.Selvovan.Reader
 
         protected bool SearchOmniKeyReader()
         {
-            if (this.OmniKeyReader.ConnectReader() == CardMan.ConnectReaderResult.Ok)
+            if (this.OmniKeyReader.ConnectReader() == CardMan.ConnectReaderResult.ReaderConnected)
             {
                 this.ConnectCardReader(this.OmniKeyReader);
 
@@ -2006,15 +2006,15 @@ namespace FensaRix.Selvovan.Reader
 
                 EventReader ev = (EventReader)e;
 
-                if (GnetPlusReaderEventType.TestReaderConnectionOk == ev.EventType)
+                if (GnetPlusReaderEventType.ReaderAlive == ev.EventType)
                 {
                     this.SetLabelStatus("ReaderTestOk");
                 }
-                else if (GnetPlusReaderEventType.TestReaderConnectionFailed == ev.EventType)
+                else if (GnetPlusReaderEventType.ReaderAliveTestFailed == ev.EventType)
                 {
                     this.SetLabelStatus("ReaderTestFailed");
                 }
-                else if (GnetPlusReaderEventType.GetReaderInfoOk == ev.EventType)
+                else if (GnetPlusReaderEventType.ReaderInfo == ev.EventType)
                 {
                     this.SetLabelStatus("ReaderGettingVersionDone", ev.ReaderInfo.Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace("\0", ""));
                 }
@@ -2022,11 +2022,11 @@ namespace FensaRix.Selvovan.Reader
                 {
                     this.SetLabelStatus("ReaderGettingVersionFailed");
                 }
-                else if (GnetPlusReaderEventType.ClearKeysOk == ev.EventType)
+                else if (GnetPlusReaderEventType.KeysDeleted == ev.EventType)
                 {
                     this.SetLabelStatus("ClearingKeysDone");
                 }
-                else if (GnetPlusReaderEventType.ClearKeysFailed == ev.EventType)
+                else if (GnetPlusReaderEventType.KeysDeletedFailed == ev.EventType)
                 {
                     this.SetLabelStatus("ClearingKeysFailed");
                 }
@@ -2322,11 +2322,11 @@ namespace FensaRix.Selvovan.Reader
             {
                 EventComPort ev = (EventComPort)e;
 
-                if (GnetPlusComPortEventType.ConnectOk == ev.Type)
+                if (GnetPlusComPortEventType.OpenOk == ev.Type)
                 {
                     this.SetLabelStatus("ReadOpenOk", ev.ComPort, ev.Speed);
                 }
-                else if (GnetPlusComPortEventType.ConnectFailed == ev.Type)
+                else if (GnetPlusComPortEventType.OpenFailed == ev.Type)
                 {
                     this.SetLabelStatus("ReadOpenFailed", ev.ComPort, ev.Speed);
                 }
@@ -2343,15 +2343,15 @@ namespace FensaRix.Selvovan.Reader
                     // the first colon to retry the same device first.
                     RegistryHelper.SetValue(MainForm.RegisterNameLatestDevice, ev.ComPort + ":" + ev.Speed);
                 }
-                else if (GnetPlusComPortEventType.Disconnected == ev.Type || GnetPlusComPortEventType.NoResponse == ev.Type)
+                else if (GnetPlusComPortEventType.PortClosed == ev.Type || GnetPlusComPortEventType.ReaderDisconnected == ev.Type)
                 {
                     this.SetLabelStatus("ComClosed", ev.ComPort, ev.Speed);
-                    // Only NoResponse is passed on as a real disconnection. A plain Disconnected
+                    // Only ReaderDisconnected is passed on as a real disconnection. A plain PortClosed
                     // event closes the port with the flag false.
-                    bool readerDisconnected = (ev.Type == GnetPlusComPortEventType.NoResponse);
+                    bool readerDisconnected = (ev.Type == GnetPlusComPortEventType.ReaderDisconnected);
                     this.DisconnectReader(readerDisconnected);
                 }
-                else if (GnetPlusComPortEventType.ReportFound == ev.Type) // Report is generated through AutoStart() and must be updated
+                else if (GnetPlusComPortEventType.NoReaderFound == ev.Type) // Report is generated through AutoStart() and must be updated
                 {
                     this.UpdateReaderStatus();
                 }
