@@ -5,4 +5,5 @@ cd "$(dirname "$0")"
 for makefile in stubs/*/Makefile; do
     [ -f "$makefile" ] && make -s -C "$(dirname "$makefile")"
 done
+dotnet build stubs/cardserver/CardServer.csproj -nologo -v q
 dotnet build tests/FensaRix.Selvovan.Reader.Tests.csproj -nologo -v q
