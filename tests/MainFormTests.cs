@@ -46,9 +46,18 @@ namespace FensaRix.Selvovan.Reader.Tests
 
         public void Dispose()
         {
+            // The tray icon goes first, with its balloon, while this thread runs their messages;
+            // left to its finalizer, it would wait for this thread for ever.
+            Field<NotifyIcon>("MainNotifyIcon").Dispose();
             this.Form.Dispose();
             File.Delete(this.UsersFile);
             File.Delete(this.CardsFile);
+        }
+
+        [Fact]
+        public void TheTrayIconIsSetAtStart()
+        {
+            Assert.NotNull(Field<NotifyIcon>("MainNotifyIcon").Icon);
         }
 
         [Fact]

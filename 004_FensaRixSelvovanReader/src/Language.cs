@@ -6,9 +6,9 @@ namespace FensaRix.Selvovan.Reader
 {
     /// <summary>
     /// Lets the user choose the language of the program among those that have strings, and
-    /// stores the choice through MainForm.SetLanguage. The strings are read once per run, so the
-    /// dialog uses no string resources: at the first start it is shown before the language is
-    /// known, and a change takes effect at the next start.
+    /// stores the choice through MainForm.SetLanguage. The strings are loaded once per run, in the
+    /// language chosen at that time, so at the first start the dialog must not load any, and a
+    /// later change takes effect at the next start.
     /// </summary>
     public class Language : System.Windows.Forms.Form
     {
@@ -32,9 +32,15 @@ namespace FensaRix.Selvovan.Reader
             int index = this.ListBoxLanguages.FindStringExact(currentLanguage);
             this.ListBoxLanguages.SelectedIndex = index < 0 ? 0 : index;
 
-            // At the first start a language must be chosen.
+            // At the first start a language must be chosen. Later the strings of the language in
+            // use are loaded already and can be used here.
             this.ButtonCancel.Visible = !firstStart;
             this.ControlBox = !firstStart;
+            if (!firstStart)
+            {
+                this.Text = StringResources.LoadString("FormMainMenuSettingsSelectLanguage");
+                this.ButtonCancel.Text = StringResources.LoadString("FormWebServiceSelectorCancel");
+            }
         }
 
         private void ButtonOK_Click(object sender, EventArgs e)
@@ -75,7 +81,7 @@ namespace FensaRix.Selvovan.Reader
             this.ButtonCancel.Name = "ButtonCancel";
             this.ButtonCancel.Size = new System.Drawing.Size(75, 23);
             this.ButtonCancel.TabIndex = 2;
-            this.ButtonCancel.Text = "Avbryt / Cancel";
+            this.ButtonCancel.Text = "Avbryt";
             // 
             // Language
             // 

@@ -211,6 +211,8 @@ namespace FensaRix.Stubs.CardServer
         {
             byte[] data = Encoding.UTF8.GetBytes(body);
             response.StatusCode = status;
+            // Each answer closes its connection, so no idle connection outlives a stopped server.
+            response.KeepAlive = false;
             response.ContentType = contentType;
             response.ContentLength64 = data.Length;
             response.OutputStream.Write(data, 0, data.Length);
