@@ -27,6 +27,7 @@ namespace FensaRix.Selvovan.Reader
             this.TextBoxDetails.Text = details;
             this.ButtonCopy.Text = StringResources.LoadString("FormHtmlErrorCopyMessage");
             this.ButtonOK.Text = StringResources.LoadString("FormHtmlErrorOK");
+            this.ActiveControl = this.ButtonOK;
         }
 
         /// <summary>
