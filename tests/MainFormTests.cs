@@ -101,13 +101,14 @@ namespace FensaRix.Selvovan.Reader.Tests
         [Fact]
         public void TheChosenLanguageIsStored()
         {
+            object stored = RegistryHelper.GetValue("Language");
             Language dialog = new Language(this.Form, "Svenska", false);
             ListBox list = (ListBox)typeof(Language).GetField("ListBoxLanguages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
             list.SelectedItem = "Norsk";
             Call(dialog, "ButtonOK_Click", null, EventArgs.Empty);
 
             Assert.Equal("Norsk", Registry.CurrentUser.OpenSubKey(@"Software\FensaRix\SIR").GetValue("Language"));
-            this.Form.SetLanguage("English");
+            this.Form.SetLanguage((string)stored);
         }
 
         [Fact]
