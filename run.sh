@@ -12,7 +12,11 @@ trap 'kill $pids 2>/dev/null' EXIT
 # Card placed on the reader stand-ins: a card file from stubs/cards/.
 export SIR_STUB_CARD=${SIR_STUB_CARD:-/tmp/sir-card.card}
 
-# GnetPlus serial reader stand-in (socat pty + LD_PRELOAD): started here, its pid added to $pids.
+# GnetPlus serial reader stand-in on a socat pty linked as /dev/ttyUSB<n>; the preload library
+# lets Mono's SerialPort open the pty.
+eval "$(stubs/gnetplus/start.sh start)"
+trap 'kill $pids 2>/dev/null; stubs/gnetplus/start.sh stop' EXIT
+export LD_PRELOAD=$SIR_GNET_PRELOAD
 
 if [ -n "$DISPLAY" ]; then
     mono bin/FensaRix.Selvovan.Reader.exe "$@"
