@@ -82,7 +82,7 @@ namespace FensaRix.Selvovan.Reader.Tests
             string status = this.RegisterWithServerRunning();
 
             Assert.Contains(typeof(WebLogin), this.Dialogs);
-            Assert.StartsWith(StringResources.LoadString("RegisterCardFailed").Split('{')[0], status);
+            Assert.StartsWith(StringResources.LoadString("RegisterCardFailed").Split('\r', '\n', '{')[0], status);
             Assert.Equal("", File.ReadAllText(this.CardsFile));
         }
 
@@ -94,7 +94,7 @@ namespace FensaRix.Selvovan.Reader.Tests
             string status = this.Register();
 
             Assert.DoesNotContain(typeof(WebLogin), this.Dialogs);
-            Assert.StartsWith(StringResources.LoadString("RegisterCardFailed").Split('{')[0], status);
+            Assert.StartsWith(StringResources.LoadString("RegisterCardFailed").Split('\r', '\n', '{')[0], status);
             Assert.Null(Field<object>("CurrentRegistrationManager"));
         }
 
