@@ -2332,13 +2332,14 @@ namespace FensaRix.Selvovan.Reader
                 }
                 else if (GnetPlusComPortEventType.ReaderFound == ev.Type) // Reader has been found, connect device
                 {
-                    // The reader is connected before UpdateReaderStatus, because that method
-                    // decides the status from CardReadingManager.IsReaderConnected.
+                    // The reader is connected, and its port and speed kept, before
+                    // UpdateReaderStatus, because that method decides the status from
+                    // CardReadingManager.IsReaderConnected and shows the port and speed.
+                    this.LatestSuccessfulBaudRate = ev.Speed;
+                    this.LatestSuccessfulPort = ev.ComPort;
                     this.ConnectCardReader(this.GnetPlusReader);
                     this.UpdateReaderStatus();
 
-                    this.LatestSuccessfulBaudRate = ev.Speed;
-                    this.LatestSuccessfulPort = ev.ComPort;
                     // Port and baud rate are stored as "port:speed". SearchReader splits this on
                     // the first colon to retry the same device first.
                     RegistryHelper.SetValue(MainForm.RegisterNameLatestDevice, ev.ComPort + ":" + ev.Speed);
