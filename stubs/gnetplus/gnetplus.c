@@ -23,7 +23,7 @@
 #include <string.h>
 #include <termios.h>
 #include <unistd.h>
-#include "classiccard.h"
+#include "../cards/cardfile.h"
 
 #define ACK 0x06
 #define NACK 0x15
@@ -31,9 +31,8 @@
 #define VERSION "GNetPlus stand-in 1.0"
 
 static int tty;
-static const char *card_path;
 
-static struct classic_card card;
+static card_data card;
 static int card_selected;
 static int auth_sector = -1;
 static int event_mode;
@@ -90,7 +89,7 @@ static void serial_number(unsigned char *out)
 
 static int card_present(void)
 {
-    return access(card_path, F_OK) == 0;
+    return access(card_path(), F_OK) == 0;
 }
 
 static void handle(unsigned char cmd, const unsigned char *data, int len)
@@ -114,13 +113,13 @@ static void handle(unsigned char cmd, const unsigned char *data, int len)
     case 0x20:
         card_selected = 0;
         auth_sector = -1;
-        if (card_present() && classic_card_load(card_path, &card) == 0)
+        if (card_present() && load_card(card_path(), &card) == 0)
         {
             unsigned char atqa[2] = {0x04, 0x00};
             send_frame(ACK, atqa, 2);
             return;
         }
-        memset(&card, 0, sizeof(card));
+        free_card(&card);
         break;
     case 0x21:
         if (card.uid_len > 0 && card_present())
@@ -145,7 +144,7 @@ static void handle(unsigned char cmd, const unsigned char *data, int len)
         {
             sector = data[1];
             if (key_stored[sector] && card.has_key[sector] &&
-                memcmp(stored_key[sector], card.key[sector], 6) == 0)
+                memcmp(stored_key[sector], card.key_a[sector], 6) == 0)
             {
                 auth_sector = sector;
                 send_frame(ACK, NULL, 0);
@@ -165,7 +164,7 @@ static void handle(unsigned char cmd, const unsigned char *data, int len)
     case 0x24:
         if (len == 1 && auth_sector >= 0 && data[0] < 4 && card_present())
         {
-            send_frame(ACK, card.block[auth_sector][data[0]], 16);
+            send_frame(ACK, card.blocks[auth_sector][data[0]], 16);
             return;
         }
         break;
@@ -201,11 +200,6 @@ int main(int argc, char **argv)
     {
         fprintf(stderr, "usage: %s <tty>\n", argv[0]);
         return 2;
-    }
-    card_path = getenv("SIR_STUB_CARD");
-    if (card_path == NULL || card_path[0] == '\0')
-    {
-        card_path = "/tmp/sir-card.card";
     }
     tty = open(argv[1], O_RDWR | O_NOCTTY);
     if (tty < 0)

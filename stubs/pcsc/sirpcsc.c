@@ -16,28 +16,7 @@
  * card (a changed file counts as a new card). Both are read at every call. SCardGetStatusChange
  * looks every 100 ms; SCardReleaseContext and SCardCancel end a wait on that context.
  *
- * Card file format: plain text, one statement per line, '#' starts a comment, hex digits without
- * spaces, case-insensitive.
- *     classic | desfire                 the card's kind (first statement)
- *     uid <hex>                         the card's real UID, 4 or 7 bytes, in the order the card
- *                                       sends it
- *     random-uid                        DESFire only: the UID APDU returns a random 4-byte UID
- *                                       (first byte 0x08, new random per placement); GetCardUID
- *                                       (0x51, after authentication to any application) returns
- *                                       the real uid
- *     sector <n> <key 12 hex>           Mifare Classic: key A of sector n (0..15)
- *     block <sector> <block> <32 hex>   Mifare Classic: the 16 bytes of block 0..3 of that sector
- *                                       (block numbers relative to the sector); unlisted blocks
- *                                       are zeros; a sector without a `sector` line refuses
- *                                       every key
- *     app <aid 6 hex> <key 32 hex>      DESFire: application with id <aid> (the 24-bit value as
- *                                       the C# uint, written big-endian, e.g. id 0xF51230 ->
- *                                       `app F51230`) and AES key 0
- *     file <aid> <fileno 2 hex> <plain|mac|enc> <hex data | @path>
- *                                       DESFire standard data file of that application,
- *                                       communication mode, content as hex or `@path` = bytes of
- *                                       a file relative to the card file's folder (the folder of
- *                                       the file a link points to; used for images)
+ * The card file format is described in ../cards/cardfile.h.
  *
  * What the card answers, from its file and the APDU:
  *  - Reader commands (CLA FF): GET DATA UID (CA), LOAD KEY (82, 6-byte key into slot P2),
@@ -52,10 +31,7 @@
  *  - SCardControl of the Omnikey emulation-mode code 0x313234 succeeds.
  */
 #define _GNU_SOURCE
-#include <ctype.h>
 #include <errno.h>
-#include <libgen.h>
-#include <limits.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -66,6 +42,7 @@
 #include <time.h>
 #include <openssl/evp.h>
 #include <openssl/rand.h>
+#include "../cards/cardfile.h"
 
 #define EXPORT __attribute__((visibility("default")))
 
@@ -90,8 +67,6 @@
 #define READER_NAME "OMNIKEY CardMan 5x21-CL 0"
 #define EMULATION_MODE_CONTROL_CODE 0x313234
 #define ATTR_ATR_STRING 0x90303
-#define MAX_APPS 16
-#define MAX_FILES 32
 #define FRAME_MAX 59
 
 typedef struct { uint32_t dwProtocol; uint32_t cbPciLength; } io_request;
@@ -105,23 +80,6 @@ typedef struct
     uint32_t cbAtr;
     uint8_t rgbAtr[36];
 } reader_state;
-
-typedef struct { uint8_t no; int mode; uint8_t *data; size_t len; } df_file; /* mode 0/1/3 */
-typedef struct { uint32_t aid; uint8_t key[16]; int nfiles; df_file files[MAX_FILES]; } df_app;
-
-/* The card as its file describes it. */
-typedef struct
-{
-    int desfire;
-    uint8_t uid[7];
-    int uid_len;
-    int random_uid;
-    int has_key[16];
-    uint8_t key_a[16][6];
-    uint8_t blocks[16][4][16];
-    int napps;
-    df_app apps[MAX_APPS];
-} card_data;
 
 EXPORT const io_request g_rgSCardT0Pci = { 1, 8 };
 EXPORT const io_request g_rgSCardT1Pci = { 2, 8 };
@@ -159,42 +117,10 @@ static int pending_frame_count, pending_frame;
 static void *last_foreground_window;
 static const char winscard_module[] = "winscard.dll";
 
-/* ---- card file ---- */
-
-static const char *card_path(void)
-{
-    const char *p = getenv("SIR_STUB_CARD");
-    return (p && *p) ? p : "/tmp/sir-card.card";
-}
-
 static int reader_present(void)
 {
     const char *p = getenv("SIR_STUB_PCSC_READER");
     return !(p && strcmp(p, "0") == 0);
-}
-
-static int parse_hex(const char *s, uint8_t *out, size_t max)
-{
-    size_t n = strlen(s);
-    if (n % 2 || n / 2 > max)
-        return -1;
-    for (size_t i = 0; i < n / 2; i++)
-    {
-        unsigned v;
-        if (!isxdigit((unsigned char)s[2 * i]) || !isxdigit((unsigned char)s[2 * i + 1]) ||
-            sscanf(s + 2 * i, "%2x", &v) != 1)
-            return -1;
-        out[i] = (uint8_t)v;
-    }
-    return (int)(n / 2);
-}
-
-static df_app *find_app(uint32_t aid)
-{
-    for (int i = 0; i < card.napps; i++)
-        if (card.apps[i].aid == aid)
-            return &card.apps[i];
-    return NULL;
 }
 
 static df_file *find_file(df_app *app, uint8_t no)
@@ -203,117 +129,6 @@ static df_file *find_file(df_app *app, uint8_t no)
         if (app->files[i].no == no)
             return &app->files[i];
     return NULL;
-}
-
-static void free_card(void)
-{
-    for (int a = 0; a < card.napps; a++)
-        for (int f = 0; f < card.apps[a].nfiles; f++)
-            free(card.apps[a].files[f].data);
-    memset(&card, 0, sizeof card);
-}
-
-static uint8_t *read_content(const char *dir, const char *spec, size_t *len)
-{
-    if (spec[0] != '@')
-    {
-        size_t n = strlen(spec) / 2;
-        uint8_t *data = malloc(n + 1);
-        if (parse_hex(spec, data, n) != (int)n)
-        {
-            free(data);
-            return NULL;
-        }
-        *len = n;
-        return data;
-    }
-    char path[PATH_MAX * 2];
-    snprintf(path, sizeof path, "%s/%s", dir, spec + 1);
-    FILE *f = fopen(path, "rb");
-    if (!f)
-        return NULL;
-    fseek(f, 0, SEEK_END);
-    long n = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    uint8_t *data = malloc(n > 0 ? n : 1);
-    *len = fread(data, 1, n, f);
-    fclose(f);
-    return data;
-}
-
-/* Reads the card file; a line it cannot take is reported on stderr and skipped. */
-static void load_card(const char *path)
-{
-    free_card();
-    char real[PATH_MAX], dir[PATH_MAX];
-    if (!realpath(path, real))
-        snprintf(real, sizeof real, "%s", path);
-    snprintf(dir, sizeof dir, "%s", real);
-    dirname(dir);
-    FILE *f = fopen(path, "r");
-    if (!f)
-        return;
-    char *line = NULL;
-    size_t cap = 0;
-    int lineno = 0;
-    while (getline(&line, &cap, f) > 0)
-    {
-        lineno++;
-        char *hash = strchr(line, '#');
-        if (hash)
-            *hash = 0;
-        char *tok[6];
-        int n = 0;
-        for (char *t = strtok(line, " \t\r\n"); t && n < 6; t = strtok(NULL, " \t\r\n"))
-            tok[n++] = t;
-        if (n == 0)
-            continue;
-        int ok = 0;
-        unsigned a, b;
-        uint8_t aid[3];
-        if (n == 1 && !strcasecmp(tok[0], "classic"))
-            card.desfire = 0, ok = 1;
-        else if (n == 1 && !strcasecmp(tok[0], "desfire"))
-            card.desfire = 1, ok = 1;
-        else if (n == 1 && !strcasecmp(tok[0], "random-uid"))
-            card.random_uid = 1, ok = 1;
-        else if (n == 2 && !strcasecmp(tok[0], "uid"))
-        {
-            int len = parse_hex(tok[1], card.uid, 7);
-            ok = len == 4 || len == 7;
-            card.uid_len = ok ? len : 0;
-        }
-        else if (n == 3 && !strcasecmp(tok[0], "sector") && sscanf(tok[1], "%u", &a) == 1 && a < 16)
-            ok = card.has_key[a] = parse_hex(tok[2], card.key_a[a], 6) == 6;
-        else if (n == 4 && !strcasecmp(tok[0], "block") && sscanf(tok[1], "%u", &a) == 1 && a < 16 &&
-                 sscanf(tok[2], "%u", &b) == 1 && b < 4)
-            ok = parse_hex(tok[3], card.blocks[a][b], 16) == 16;
-        else if (n == 3 && !strcasecmp(tok[0], "app") && card.napps < MAX_APPS && parse_hex(tok[1], aid, 3) == 3)
-        {
-            df_app *app = &card.apps[card.napps];
-            app->aid = (uint32_t)aid[0] << 16 | aid[1] << 8 | aid[2];
-            if ((ok = parse_hex(tok[2], app->key, 16) == 16))
-                card.napps++;
-        }
-        else if (n == 5 && !strcasecmp(tok[0], "file") && parse_hex(tok[1], aid, 3) == 3)
-        {
-            df_app *app = find_app((uint32_t)aid[0] << 16 | aid[1] << 8 | aid[2]);
-            int mode = !strcasecmp(tok[3], "plain") ? 0 : !strcasecmp(tok[3], "mac") ? 1 : !strcasecmp(tok[3], "enc") ? 3 : -1;
-            uint8_t no;
-            if (app && app->nfiles < MAX_FILES && mode >= 0 && parse_hex(tok[2], &no, 1) == 1)
-            {
-                df_file *file = &app->files[app->nfiles];
-                file->no = no;
-                file->mode = mode;
-                if ((file->data = read_content(dir, tok[4], &file->len)))
-                    app->nfiles++, ok = 1;
-            }
-        }
-        if (!ok)
-            fprintf(stderr, "sirpcsc: %s:%d: line not understood\n", path, lineno);
-    }
-    free(line);
-    fclose(f);
 }
 
 static void reset_session(void)
@@ -338,7 +153,7 @@ static void observe(void)
     {
         card_stat = st;
         placement++;
-        load_card(card_path());
+        load_card(card_path(), &card);
         RAND_bytes(random_uid, 4);
         random_uid[0] = 0x08;
         reset_session();
@@ -346,7 +161,7 @@ static void observe(void)
     else if (!on && card_on)
     {
         placement++;
-        free_card();
+        free_card(&card);
         reset_session();
     }
     card_on = on;
@@ -544,7 +359,7 @@ static size_t desfire_command(uint8_t cmd, const uint8_t *data, size_t len, uint
             return status(out, 0, 0x7E);
         uint32_t aid = data[0] | data[1] << 8 | (uint32_t)data[2] << 16;
         auth_step = 0;
-        df_app *app = aid ? find_app(aid) : NULL;
+        df_app *app = aid ? find_app(&card, aid) : NULL;
         if (aid && !app)
             return status(out, 0, 0xA0);
         selected_aid = aid;
