@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using FensaRix.CardReader.CardReading;
-using FensaRix.CardReader.CardReading.CardStandard;
 using FensaRix.CardReader.CardReading.CardType.ID06Card;
 using FensaRix.CardReader.CardReading.Event;
 using FensaRix.CardReader.CardReading.Reader.GigaTms;
@@ -83,7 +80,7 @@ namespace FensaRix.Selvovan.Reader.Tests
     /// The GnetPlus reader jobs through GnetPlusManager against the stand-in: the search, the
     /// Reader menu's commands and a Mifare Classic read. Every event is queued as a line of text.
     /// </summary>
-    public class GnetPlusStandInTests : IClassFixture<GnetPlusStandIn>, ICardReadingManager
+    public class GnetPlusStandInTests : IClassFixture<GnetPlusStandIn>
     {
         private const string Card =
             "classic\nuid 11223344\n" +
@@ -91,8 +88,7 @@ namespace FensaRix.Selvovan.Reader.Tests
             "sector 2 B0B1B2B3B4B5\n";
 
         private readonly GnetPlusStandIn StandIn;
-        private readonly BlockingCollection<string> Events = new BlockingCollection<string>();
-        private ICardHandle Handle;
+        private readonly ReaderEvents Events = new ReaderEvents();
 
         public GnetPlusStandInTests(GnetPlusStandIn standIn)
         {
@@ -112,7 +108,7 @@ namespace FensaRix.Selvovan.Reader.Tests
                 EventReader r = (EventReader)e;
                 this.Events.Add(r.ReaderInfo == null ? r.EventType.ToString() : r.EventType + " " + r.ReaderInfo);
             };
-            manager.SetListener(this);
+            manager.SetListener(this.Events);
             return manager;
         }
 
@@ -123,31 +119,8 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             GnetPlusManager manager = this.NewManager();
             manager.AutoStart(standIn.Port, 19200);
-            this.Expect("ReaderFound " + standIn.Port + " 19200");
+            this.Events.Expect("ReaderFound " + standIn.Port + " 19200");
             return manager;
-        }
-
-        /// <summary>
-        /// Waits for the expected event; returns it, or all events seen instead.
-        /// </summary>
-        private string Await(string expected)
-        {
-            List<string> seen = new List<string>();
-            string e;
-            while (this.Events.TryTake(out e, 5000))
-            {
-                if (e == expected)
-                {
-                    return e;
-                }
-                seen.Add(e);
-            }
-            return "not seen; got: " + string.Join(", ", seen);
-        }
-
-        private void Expect(string expected)
-        {
-            Assert.Equal(expected, this.Await(expected));
         }
 
         [Fact]
@@ -155,7 +128,7 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             GnetPlusManager manager = this.NewManager();
             manager.AutoStart();
-            this.Expect("ReaderFound " + this.StandIn.Port + " 19200");
+            this.Events.Expect("ReaderFound " + this.StandIn.Port + " 19200");
             Assert.True(manager.IsReaderConnected());
             manager.Stop(true);
         }
@@ -165,7 +138,7 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             GnetPlusManager manager = this.Connect(this.StandIn);
             manager.TestReader(false);
-            this.Expect("ReaderAlive");
+            this.Events.Expect("ReaderAlive");
             manager.Stop(true);
         }
 
@@ -174,7 +147,7 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             GnetPlusManager manager = this.Connect(this.StandIn);
             manager.RequestReaderInfo();
-            this.Expect("ReaderInfo GNetPlus stand-in 1.0");
+            this.Events.Expect("ReaderInfo GNetPlus stand-in 1.0");
             manager.Stop(true);
         }
 
@@ -183,7 +156,7 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             GnetPlusManager manager = this.Connect(this.StandIn);
             manager.ClearReaderKeys();
-            this.Expect("KeysDeleted");
+            this.Events.Expect("KeysDeleted");
             manager.Stop(true);
         }
 
@@ -195,7 +168,7 @@ namespace FensaRix.Selvovan.Reader.Tests
                 GnetPlusManager manager = this.Connect(standIn);
                 standIn.StopReader();
                 manager.TestReader(false);
-                this.Expect("ReaderAliveTestFailed");
+                this.Events.Expect("ReaderAliveTestFailed");
                 Assert.False(manager.IsReaderConnected());
                 manager.Stop(true);
             }
@@ -210,22 +183,22 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             GnetPlusManager manager = this.Connect(this.StandIn);
             manager.ResetReading(null);
-            this.Expect("CardDetectionOn");
+            this.Events.Expect("CardDetectionOn");
             File.WriteAllText(this.StandIn.CardFile, Card);
-            this.Expect("CardDetected");
+            this.Events.Expect("CardDetected");
 
             manager.SelectCard();
-            this.Expect("CardSelected 44332211");
-            manager.ReadBlock(this.Handle, 1, 2, new MifareKey(new byte[] { 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 }));
-            this.Expect("BlockRead 1:2 00-01-02-03-04-05-06-07-08-09-0A-0B-0C-0D-0E-0F");
+            this.Events.Expect("CardSelected 44332211");
+            manager.ReadBlock(this.Events.Selected, 1, 2, new MifareKey(new byte[] { 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 }));
+            this.Events.Expect("BlockRead 1:2 00-01-02-03-04-05-06-07-08-09-0A-0B-0C-0D-0E-0F");
 
             manager.SelectCard();
-            this.Expect("CardSelected 44332211");
-            manager.ReadBlock(this.Handle, 1, 0, null);
-            this.Expect("BlockRead 1:0 0F-0E-0D-0C-0B-0A-09-08-07-06-05-04-03-02-01-00");
+            this.Events.Expect("CardSelected 44332211");
+            manager.ReadBlock(this.Events.Selected, 1, 0, null);
+            this.Events.Expect("BlockRead 1:0 0F-0E-0D-0C-0B-0A-09-08-07-06-05-04-03-02-01-00");
 
             File.Delete(this.StandIn.CardFile);
-            this.Expect("CardRemoved");
+            this.Events.Expect("CardRemoved");
             manager.Stop(true);
         }
 
@@ -239,11 +212,11 @@ namespace FensaRix.Selvovan.Reader.Tests
             GnetPlusManager manager = this.Connect(this.StandIn);
             File.WriteAllText(this.StandIn.CardFile, Card);
             manager.SelectCard();
-            this.Expect("CardSelected 44332211");
-            manager.ReadBlock(this.Handle, 2, 0, null);
-            this.Expect("AuthenticationError 2:0");
-            manager.ReadBlock(this.Handle, 2, 0, new MifareKey(new byte[] { 1, 2, 3, 4, 5, 6 }));
-            this.Expect("AuthenticationError 2:0");
+            this.Events.Expect("CardSelected 44332211");
+            manager.ReadBlock(this.Events.Selected, 2, 0, null);
+            this.Events.Expect("AuthenticationError 2:0");
+            manager.ReadBlock(this.Events.Selected, 2, 0, new MifareKey(new byte[] { 1, 2, 3, 4, 5, 6 }));
+            this.Events.Expect("AuthenticationError 2:0");
             File.Delete(this.StandIn.CardFile);
             manager.Stop(true);
         }
@@ -269,45 +242,6 @@ namespace FensaRix.Selvovan.Reader.Tests
             Assert.Equal("Bygg och Montage AB|Anna|Svensson|ID06-0001234", card.CompanyName + "|" + card.GivenName + "|" + card.Surname + "|" + card.CardNumber);
             File.Delete(this.StandIn.CardFile);
             gnet.Stop(true);
-        }
-
-        void ICardReadingManager.ReaderEvent_CardSelected(IReader reader, ICardHandle cardHandler)
-        {
-            this.Handle = cardHandler;
-            this.Events.Add("CardSelected " + cardHandler.GetMifareId().ToString("X8"));
-        }
-
-        void ICardReadingManager.ReaderEvent_BlockRead(IReader reader, int sectorId, int blockId, byte[] data)
-        {
-            this.Events.Add("BlockRead " + sectorId + ":" + blockId + " " + BitConverter.ToString(data));
-        }
-
-        void ICardReadingManager.ReaderEvent_CardDetected(IReader reader)
-        {
-            this.Events.Add("CardDetected");
-        }
-
-        void ICardReadingManager.ReaderEvent_CardRemoved(IReader reader)
-        {
-            this.Events.Add("CardRemoved");
-        }
-
-        void ICardReadingManager.ReaderEvent_ButtonPressed(IReader reader)
-        {
-        }
-
-        void ICardReadingManager.ReaderEvent_AuthenticationError(IReader reader, int sectorId, int blockId)
-        {
-            this.Events.Add("AuthenticationError " + sectorId + ":" + blockId);
-        }
-
-        void ICardReadingManager.ReaderEvent_ReadProcessing(IReader reader, string processingInfo)
-        {
-        }
-
-        void ICardReadingManager.ReaderEvent_ReadError(IReader reader, ReadError errorType)
-        {
-            this.Events.Add("ReadError " + errorType);
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using FensaRix.CardReader.CardReading;
 using FensaRix.CardReader.CardReading.CardStandard;
-using FensaRix.CardReader.CardReading.Event;
 using FensaRix.CardReader.CardReading.Reader.Omnikey;
 using Xunit;
 
@@ -23,7 +22,7 @@ namespace FensaRix.Selvovan.Reader.Tests
 
         private readonly string CardPath = Path.Combine(Path.GetTempPath(), "sir-test-" + Guid.NewGuid().ToString("N") + ".card");
         private readonly CardMan Reader = new CardMan();
-        private readonly Listener Events = new Listener();
+        private readonly ReaderEvents Events = new ReaderEvents();
         private readonly string OldCard = Environment.GetEnvironmentVariable("SIR_STUB_CARD");
         private readonly string OldReader = Environment.GetEnvironmentVariable("SIR_STUB_PCSC_READER");
 
@@ -59,9 +58,9 @@ namespace FensaRix.Selvovan.Reader.Tests
         {
             this.ConnectAndStartDetection();
             this.PlaceCard("classic", "uid 11223344");
-            this.Events.WaitFor("CardDetected");
+            this.Events.Expect("CardDetected", 3000);
             File.Delete(this.CardPath);
-            this.Events.WaitFor("CardRemoved");
+            this.Events.Expect("CardRemoved", 3000);
         }
 
         [Fact]
@@ -76,7 +75,7 @@ namespace FensaRix.Selvovan.Reader.Tests
             MifareKey key = new MifareKey(new byte[] { 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0xA6 });
             this.Reader.ReadBlock(handle, 1, 2, key);
             this.Reader.ReadBlock(handle, 2, 0, key);
-            Assert.Equal(new[] { "BlockRead 1 2 000102030405060708090A0B0C0D0E0F", "AuthenticationError 2 0" }, this.Events.Take());
+            Assert.Equal(new[] { "CardSelected 44332211", "BlockRead 1:2 00-01-02-03-04-05-06-07-08-09-0A-0B-0C-0D-0E-0F", "AuthenticationError 2:0" }, this.Events.Take());
         }
 
         [Fact]
@@ -142,47 +141,6 @@ namespace FensaRix.Selvovan.Reader.Tests
         private static string Hex(IEnumerable<byte> data)
         {
             return data == null ? null : string.Concat(data.Select(b => b.ToString("X2")));
-        }
-
-        /// <summary>
-        /// Records what CardMan reports, one line per event.
-        /// </summary>
-        private class Listener : ICardReadingManager
-        {
-            private readonly List<string> Events = new List<string>();
-            public ICardHandle Selected;
-
-            public string[] Take()
-            {
-                lock (this.Events)
-                {
-                    string[] events = this.Events.ToArray();
-                    this.Events.Clear();
-                    return events;
-                }
-            }
-
-            public void WaitFor(string name)
-            {
-                Assert.True(SpinWait.SpinUntil(() => { lock (this.Events) return this.Events.Remove(name); }, 3000), name + " not raised");
-            }
-
-            private void Add(string text)
-            {
-                lock (this.Events)
-                {
-                    this.Events.Add(text);
-                }
-            }
-
-            public void ReaderEvent_CardSelected(IReader reader, ICardHandle cardHandler) => this.Selected = cardHandler;
-            public void ReaderEvent_BlockRead(IReader reader, int sectorId, int blockId, byte[] data) => this.Add("BlockRead " + sectorId + " " + blockId + " " + Hex(data));
-            public void ReaderEvent_CardDetected(IReader reader) => this.Add("CardDetected");
-            public void ReaderEvent_CardRemoved(IReader reader) => this.Add("CardRemoved");
-            public void ReaderEvent_ButtonPressed(IReader reader) => this.Add("ButtonPressed");
-            public void ReaderEvent_AuthenticationError(IReader reader, int sectorId, int blockId) => this.Add("AuthenticationError " + sectorId + " " + blockId);
-            public void ReaderEvent_ReadProcessing(IReader reader, string processingInfo) { }
-            public void ReaderEvent_ReadError(IReader reader, ReadError errorType) => this.Add("ReadError " + errorType);
         }
     }
 }
