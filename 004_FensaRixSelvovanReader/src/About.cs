@@ -27,7 +27,7 @@ namespace FensaRix.Selvovan.Reader
             this.Text = StringResources.LoadString("FormAboutHeader");
             this.ButtonOK.Text = StringResources.LoadString("FormAboutButtonOk");
             this.LabelName.Text = StringResources.LoadString("FormAboutHeader");
-            this.LabelVersion.Text = Version.WebServiceSis1ApplicationType + " " + Version.WebServiceSis1ApplicationVersion;
+            this.LabelVersion.Text = Version.WebServiceSis2Version;
             this.PictureBoxLogo.Image = mainForm.Icon.ToBitmap();
         }
 
