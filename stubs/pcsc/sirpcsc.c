@@ -4,10 +4,11 @@
  * app.config in place of winscard.dll (PC/SC), kernel32.dll (LoadLibrary, GetProcAddress,
  * FreeLibrary, WTSGetActiveConsoleSessionId, ProcessIdToSessionId), user32.dll and Wtsapi32.dll.
  * The exports follow the program's DllImport declarations (NativeWin32Functions.cs, MainForm.cs,
- * NativeWindowsApi.cs) as Mono marshals them on 64-bit Linux: card handles, lengths and codes are
- * 32-bit, contexts pointer-sized, SCARD_READERSTATE is {char *szReader; void *pvUserData;
- * uint32 dwCurrentState, dwEventState, cbAtr; uint8 rgbAtr[36]} (64 bytes), SCARD_IO_REQUEST is
- * {uint32 dwProtocol; uint32 cbPciLength}, strings are UTF-8 char*. The window and session calls
+ * NativeWindowsApi.cs) as Mono marshals them on 64-bit Linux: lengths and codes are 32-bit,
+ * contexts and card handles pointer-sized (card handles above 32 bits), SCARD_READERSTATE is
+ * {char *szReader; void *pvUserData; uint32 dwCurrentState, dwEventState, cbAtr;
+ * uint8 rgbAtr[36]} (64 bytes), SCARD_IO_REQUEST is {uint32 dwProtocol; uint32 cbPciLength},
+ * strings are UTF-8 char*. The window and session calls
  * only report success; GetForegroundWindow returns the last window given to SetForegroundWindow.
  *
  * The reader "OMNIKEY CardMan 5x21-CL 0" is present unless the environment variable
@@ -91,8 +92,8 @@ static intptr_t contexts[64];       /* established contexts, 0 = free slot */
 static int cancelled[64];
 static intptr_t next_context = 0x5c000;
 
-static struct { uint32_t handle; unsigned placement; } conns[256];
-static uint32_t next_handle = 0x10001;
+static struct { uintptr_t handle; unsigned placement; } conns[256];
+static uintptr_t next_handle = 0x100010001;
 
 /* Card placement, as last seen. */
 static int card_on;
@@ -514,7 +515,7 @@ static int context_index(intptr_t ctx)
     return -1;
 }
 
-static int conn_index(uint32_t handle)
+static int conn_index(uintptr_t handle)
 {
     for (int i = 0; handle && i < 256; i++)
         if (conns[i].handle == handle)
@@ -598,7 +599,7 @@ EXPORT int32_t SCardListReadersA(intptr_t context, const char *groups, char *rea
 }
 
 EXPORT int32_t SCardConnect(intptr_t context, const char *reader, uint32_t share_mode, uint32_t protocols,
-                            uint32_t *card_handle, uint32_t *active_protocol)
+                            uintptr_t *card_handle, uint32_t *active_protocol)
 {
     pthread_mutex_lock(&lock);
     int32_t rc = SCARD_S_SUCCESS;
@@ -629,7 +630,7 @@ EXPORT int32_t SCardConnect(intptr_t context, const char *reader, uint32_t share
     return rc;
 }
 
-EXPORT int32_t SCardDisconnect(uint32_t card_handle, uint32_t disposition)
+EXPORT int32_t SCardDisconnect(uintptr_t card_handle, uint32_t disposition)
 {
     pthread_mutex_lock(&lock);
     int i = conn_index(card_handle);
@@ -644,7 +645,7 @@ EXPORT int32_t SCardDisconnect(uint32_t card_handle, uint32_t disposition)
 }
 
 /* Only the card's ATR (SCARD_ATTR_ATR_STRING). */
-EXPORT int32_t SCardGetAttrib(uint32_t card_handle, uint32_t attr_id, uint8_t *attr, uint32_t *length)
+EXPORT int32_t SCardGetAttrib(uintptr_t card_handle, uint32_t attr_id, uint8_t *attr, uint32_t *length)
 {
     pthread_mutex_lock(&lock);
     uint8_t atr[36];
@@ -671,7 +672,7 @@ EXPORT int32_t SCardGetAttrib(uint32_t card_handle, uint32_t attr_id, uint8_t *a
 }
 
 /* Only the Omnikey 5x21 emulation-mode switch, which the reader takes without an answer. */
-EXPORT int32_t SCardControl(uint32_t card_handle, uint32_t code, const int32_t *in, uint32_t in_size,
+EXPORT int32_t SCardControl(uintptr_t card_handle, uint32_t code, const int32_t *in, uint32_t in_size,
                             int32_t *out, uint32_t out_size, int32_t *returned)
 {
     pthread_mutex_lock(&lock);
@@ -690,7 +691,7 @@ EXPORT int32_t SCardControl(uint32_t card_handle, uint32_t code, const int32_t *
     return rc;
 }
 
-EXPORT int32_t SCardTransmit(uint32_t card_handle, const io_request *send_pci, const uint8_t *send,
+EXPORT int32_t SCardTransmit(uintptr_t card_handle, const io_request *send_pci, const uint8_t *send,
                              uint32_t send_length, io_request *recv_pci, uint8_t *recv, uint32_t *recv_length)
 {
     pthread_mutex_lock(&lock);

@@ -4,7 +4,7 @@ namespace FensaRix.CardReader.CardReading.Reader.CardMan
 {
   class CardHandle : ICardHandle
   {
-    public uint    HandleCard;
+    public nint    HandleCard;
     /// <summary>
     /// -1 means no sector has been authenticated on this card yet.
     /// </summary>
@@ -18,7 +18,7 @@ namespace FensaRix.CardReader.CardReading.Reader.CardMan
     /// </summary>
     MifareSize _MifareSize;
 
-    public CardHandle(uint handle)
+    public CardHandle(nint handle)
     {
       HandleCard = handle;
       MifareID = 0;

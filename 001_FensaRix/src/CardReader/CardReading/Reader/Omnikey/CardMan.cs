@@ -431,7 +431,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         /// 3, block 2 gives 14, sent as P1 0x00, P2 0x0E. Le is the caller's buffer length. Returns
         /// the data length, without the two status bytes, or -1.
         /// </summary>
-        private int ReadBlock(uint cardHandle, uint sector, uint block, byte[] blockData)
+        private int ReadBlock(nint cardHandle, uint sector, uint block, byte[] blockData)
         {
             byte[] receiveBuffer = new byte[100];
             byte[] sendBytes = new byte[5];
@@ -488,10 +488,10 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
             }
         }
 
-        private static void DisconnectCard(uint handle)
+        private static void DisconnectCard(nint handle)
         {
-            // The handle is unsigned, so this only skips the value 0, meaning never connected.
-            if (handle <= 0) return;
+            // This only skips the value 0, meaning never connected.
+            if (handle == 0) return;
 
             NativeWin32Functions.SCardDisconnect(
                 handle, NativeWin32Functions.SCARD_RESET_CARD);
@@ -658,7 +658,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         /// otherwise. It then polls every 50 ms until the reader reports a card present again, and
         /// returns -1 once timeout_ms has passed. A timeout of 0 or less skips the wait.
         /// </summary>
-        public int Set5x21ReaderMifareEmulationMode(uint cardHandle, ExpectedCardReaderMifareEmulationMode mode, int timeout_ms = 3000)
+        public int Set5x21ReaderMifareEmulationMode(nint cardHandle, ExpectedCardReaderMifareEmulationMode mode, int timeout_ms = 3000)
         {
             int[] cardManCmd = new int[8]; // CardManMifareEmulationCmd
             int[] cardManResponse = new int[8];
@@ -750,7 +750,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         /// Sends two fixed reader APDUs over the card connection: the first carries the enable flag
         /// as 0 or 1 in the byte before the last. Both responses are ignored.
         /// </summary>
-        void Set5422ReaderMifarePreferred(uint handle, Boolean enable)
+        void Set5422ReaderMifarePreferred(nint handle, Boolean enable)
         {
             nint ioStructPtr = CardMan.GetPciT1();
             byte[] sendBytesSetPreferred = { 0xFF, 0x70, 0x07, 0x6B, 0x0B, 0xA2, 0x09, 0xA1, 0x07, 0xA4, 0x05, 0xA2, 0x03, 0x84, 0x01, Convert.ToByte(enable), 0x00 };
@@ -984,7 +984,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         }
 
         // Returned obj must be cleared.
-        public byte[] GetAtr(uint handle)
+        public byte[] GetAtr(nint handle)
         {
             byte[] atr = new byte[256];
             uint c = (uint)(atr.Length - 1);
@@ -1007,7 +1007,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         /// Returns only the UID bytes, without the status word. Returns null on a transmit error,
         /// on a response of two bytes or fewer, or on a status other than 90 00.
         /// </summary>
-        public byte[] GetUid(uint handle)
+        public byte[] GetUid(nint handle)
         {
             byte[] receiveBuffer = new byte[100];
             uint receiveBufferLength;

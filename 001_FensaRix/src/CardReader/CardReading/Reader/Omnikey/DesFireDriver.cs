@@ -61,14 +61,14 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         /// <summary>
         /// Card handle passed to SCardTransmit. The PCI is always taken from the T=1 getter.
         /// </summary>
-        uint Handle;
+        nint Handle;
         string LogString = "";
         List<byte> SessionKey;
         List<byte> CmacKey1;
         List<byte> CmacKey2;
         List<byte> CurrentXorData;
 
-        public DesFireDriver(uint handle)
+        public DesFireDriver(nint handle)
         {
             Handle = handle;
         }

@@ -124,15 +124,15 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         [DllImport(WinSCardDll, CharSet = CharSet.Auto)]
         internal static extern int SCardConnect(SmartcardContextSafeHandle hContext,
                                                 [MarshalAs(UnmanagedType.LPTStr)] string szReader, uint dwShareMode,
-                                                uint dwPreferredProtocols, ref uint phCard, ref uint pdwActiveProtocol);
+                                                uint dwPreferredProtocols, ref nint phCard, ref uint pdwActiveProtocol);
         [DllImport(WinSCardDll, CharSet = CharSet.Auto)]
-        internal static extern int SCardDisconnect(uint hCard, uint dwDisposition);
+        internal static extern int SCardDisconnect(nint hCard, uint dwDisposition);
 
         [DllImport(WinSCardDll, CharSet = CharSet.Auto)]
-        internal static extern int SCardGetAttrib(uint hCard, uint dwAttrId, byte[] pbAttr, ref uint pcbAttrLen);
+        internal static extern int SCardGetAttrib(nint hCard, uint dwAttrId, byte[] pbAttr, ref uint pcbAttrLen);
 
         [DllImport(WinSCardDll, CharSet = CharSet.Auto)]
-        internal static extern int SCardControl(uint hCard, uint dwControlCode, int[] lpInBuffer, uint nInBufferSize,
+        internal static extern int SCardControl(nint hCard, uint dwControlCode, int[] lpInBuffer, uint nInBufferSize,
                                                 int[] lpOutBuffer, uint nOutBufferSize, ref int lpBytesReturned);
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         /// received.
         /// </summary>
         [DllImport(WinSCardDll, CharSet = CharSet.Auto)]
-        internal static extern int SCardTransmit(uint hCard, IntPtr pioSendPci, byte[] pbSendBuffer, uint cbSendLength,
+        internal static extern int SCardTransmit(nint hCard, IntPtr pioSendPci, byte[] pbSendBuffer, uint cbSendLength,
                                                  SCARD_IO_REQUEST pioRecvPci, [Out] byte[] pbRecvBuffer, ref uint pcbRecvLength);
 
         /// <summary>
