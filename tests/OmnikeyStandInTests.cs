@@ -89,6 +89,9 @@ namespace FensaRix.Selvovan.Reader.Tests
 
             IDesfireReader driver = this.Reader.CreateDesfireReader(handle);
             Assert.Equal(SelectApplicationAndAuthenticateResult.Success, driver.SelectApplicationAndAuthenticate(0xF51230, 0, Bytes(DesfireKey)));
+            // Answers with a MAC: it is checked and chains the vector for the later checks.
+            Assert.Equal(0x81, ((DesFireDriver)driver).GetKeySettings().KeyCount);
+            Assert.Equal(new byte[] { 1, 2 }, ((DesFireDriver)driver).GetFileIds());
             FileSettingsInfo settings = driver.GetFileSettings(1);
             Assert.Equal(20, settings.Length);
             Assert.Equal(MacFile, Hex(driver.ReadFile(1, settings.Length, false)));

@@ -25,7 +25,8 @@
  *    wrong), READ BINARY (B0, absolute block sector*4+block, after authenticating its sector).
  *  - DESFire EV1 native commands wrapped as 90 cmd 00 00 [Lc data] 00, answered data + 91 status:
  *    GetVersion (60, in 91 AF frames), SelectApplication (5A; A0 when missing), AES Authenticate
- *    (AA/AF three-pass; AE for a wrong key), GetFileSettings (F5), ReadData (BD), GetCardUID (51).
+ *    (AA/AF three-pass; AE for a wrong key), GetKeySettings (45), GetFileIds (6F), GetFileSettings
+ *    (F5), ReadData (BD), GetCardUID (51).
  *    After authentication the card keeps the CMAC chaining vector: every command's CMAC advances
  *    it, plain and MACed answers carry the first 8 bytes of the CMAC over data + status 00,
  *    enciphered answers are AES-CBC of data + CRC32 (over data + status 00) + zero padding.
@@ -258,6 +259,15 @@ static size_t add_mac(const uint8_t *data, size_t len, uint8_t *out)
     return len + 8;
 }
 
+/* A plain answer: the data, followed by its MAC once authenticated. */
+static size_t plain_answer(const uint8_t *data, size_t len, uint8_t *out)
+{
+    if (auth_step == 2)
+        return add_mac(data, len, out);
+    memcpy(out, data, len);
+    return len;
+}
+
 /* ---- DESFire ---- */
 
 static size_t status(uint8_t *out, size_t len, uint8_t sw2)
@@ -388,12 +398,20 @@ static size_t desfire_command(uint8_t cmd, const uint8_t *data, size_t len, uint
             return status(out, 0, len == 1 ? 0xF0 : 0x7E);
         uint8_t settings[7] = { 0x00, (uint8_t)file->mode, 0x00, (uint8_t)(file->mode ? 0x00 : 0xE0),
                                 (uint8_t)file->len, (uint8_t)(file->len >> 8), (uint8_t)(file->len >> 16) };
-        if (auth_step != 2)
-        {
-            memcpy(out, settings, 7);
-            return status(out, 7, 0x00);
-        }
-        return status(out, add_mac(settings, 7, out), 0x00);
+        return status(out, plain_answer(settings, 7, out), 0x00);
+    }
+    case 0x45: /* GetKeySettings: settings 0F, one AES key */
+    {
+        static const uint8_t settings[2] = { 0x0F, 0x81 };
+        return status(out, plain_answer(settings, 2, out), 0x00);
+    }
+    case 0x6F: /* GetFileIds of the selected application */
+    {
+        uint8_t ids[MAX_FILES];
+        int n = 0;
+        for (int i = 0; selected_app && i < selected_app->nfiles; i++)
+            ids[n++] = selected_app->files[i].no;
+        return status(out, plain_answer(ids, n, out), 0x00);
     }
     case 0xBD: /* ReadData: file, 3-byte offset, 3-byte length (0 = to the end) */
     {

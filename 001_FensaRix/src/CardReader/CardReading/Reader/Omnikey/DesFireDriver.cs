@@ -203,9 +203,12 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
                 if (answer == null)
                     return null;
 
-                // The card advances its chaining vector over this plain command, so the local copy
-                // is updated to match. Without this, the next MAC check would fail.
+                // The card advances its chaining vector over this plain command and its MACed
+                // answer, so the local copy is updated to match. Without this, the next MAC check
+                // would fail.
                 UpdateXorDataForPlainCommand(TransparentData_GetKeySettings, null);
+                if (!CheckAndRemoveAnswerMac(answer))
+                    return null;
 
                 if (answer.Count < 2)
                     return null;
@@ -237,6 +240,10 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
                 if (answer == null)
                     return -1;
 
+                UpdateXorDataForPlainCommand(TransparentData_GetKeyVersion, new List<byte>(parameters));
+                if (!CheckAndRemoveAnswerMac(answer))
+                    return -1;
+
                 // Returns -1 if the command fails, -2 on an unexpected length and -3 on an
                 // exception. Otherwise it returns the version byte 0–255.
                 if (answer.Count != 1)
@@ -259,7 +266,15 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         {
             try
             {
-                return SendCommandAndGetAllData(TransparentData_GetFileIds, null);
+                List<byte> answer = SendCommandAndGetAllData(TransparentData_GetFileIds, null);
+                if (answer == null)
+                    return null;
+
+                UpdateXorDataForPlainCommand(TransparentData_GetFileIds, null);
+                if (!CheckAndRemoveAnswerMac(answer))
+                    return null;
+
+                return answer;
             }
             catch (CardRemovedException e)
             {
@@ -925,6 +940,32 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
             CurrentXorData = Utilities.CryptoHelper.CopyArrayList(crypted);
         }
 
+        /// <summary>
+        /// Once authenticated, the card ends a plain answer with the first 8 bytes of the CMAC over
+        /// its data plus a 0 status byte, and that CMAC is the next chaining vector. Checks the MAC,
+        /// advances the vector and removes the MAC from the answer; false if it does not match.
+        /// Before authentication the answer has no MAC and stays as it is.
+        /// </summary>
+        private bool CheckAndRemoveAnswerMac(List<byte> answer)
+        {
+            if (SessionKey == null)
+                return true;
+
+            int mac_start = answer.Count - 8;
+            List<byte> mac_data = answer.GetRange(0, mac_start);
+            mac_data.Add(0);
+
+            List<byte> mac = Utilities.CryptoHelper.CalculateCmacOneBlock(mac_data, CmacKey1, CmacKey2, SessionKey, CurrentXorData, 16);
+            for (int i = 0; i < 8; i++)
+            {
+                if (mac[i] != answer[mac_start + i])
+                    return false;
+            }
+
+            CurrentXorData = mac;
+            answer.RemoveRange(mac_start, 8);
+            return true;
+        }
 
         private List<byte> DesFireCrc32(List<byte> data, int length)
         {
