@@ -714,6 +714,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
             Reader.CardMan.CardHandle result = new Reader.CardMan.CardHandle(0);
             if (SelectCard(ref result) < 0)
             {
+                DisconnectCard(result.HandleCard);
                 return null;
             }
 
@@ -737,6 +738,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
             else
             {
                 Set5x21ReaderMifareEmulationMode(result.HandleCard, mode);
+                DisconnectCard(result.HandleCard);
 
                 result = new Reader.CardMan.CardHandle(0) { HandleCard = 0 };
                 SelectCard(ref result);
@@ -799,6 +801,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
             Reader.CardMan.CardHandle result = new Reader.CardMan.CardHandle(0);
             if (SelectCard(ref result) < 0)
             {
+                DisconnectCard(result.HandleCard);
                 NotifyReadError(ReadError.NoCard);
                 return;
             }
