@@ -59,6 +59,27 @@ namespace FensaRix.Selvovan.Reader.Tests
             Assert.IsType<UnknownCard>(Assert.IsType<EventCardRead>(Read("cscs-smart.card", false)).Card);
         }
 
+        /// <summary>
+        /// A card whose sectors open in only one of the reader's Mifare emulation modes is read in
+        /// either: host-side emulation is tried first, then on-card emulation.
+        /// </summary>
+        [Theory]
+        [InlineData("host-side")]
+        [InlineData("on-card")]
+        public void CardsOpeningInOneEmulationModeAreRead(string mode)
+        {
+            string cardFile = Path.Combine(Path.GetTempPath(), "sir-test-" + mode + ".card");
+            File.WriteAllText(cardFile, File.ReadAllText(CardFilePath("id06.card")) + "emulation " + mode + "\n");
+            try
+            {
+                Assert.IsType<Id06Card>(Assert.IsType<EventCardRead>(Read(cardFile, true)).Card);
+            }
+            finally
+            {
+                File.Delete(cardFile);
+            }
+        }
+
         [Fact]
         public void DataSectorsRefusingTheKeyGiveABadKeyError()
         {

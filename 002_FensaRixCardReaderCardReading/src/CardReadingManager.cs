@@ -275,7 +275,9 @@ namespace FensaRix.CardReader.CardReading
                     Log.Log.Write(this, "Start reading card.");
                     MadData.Clear();
 
-                    CurrentCardReaderMifareEmulationMode = ExpectedCardReaderMifareEmulationMode.OnCardMifareEmulation;
+                    // Reading starts in host-side emulation; a card it can't read is tried again in
+                    // on-card emulation (TryNextEmulationMode).
+                    CurrentCardReaderMifareEmulationMode = ExpectedCardReaderMifareEmulationMode.HostSideMifareEmulation;
                     _Reader.SetMifareEmulationMode(CurrentCardReaderMifareEmulationMode);
 
                     ReadingState = ReadingStateEnum.ReadMAD;

@@ -120,6 +120,8 @@ int load_card(const char *path, card_data *card)
         }
         else if (n == 3 && !strcasecmp(tok[0], "sector") && sscanf(tok[1], "%u", &a) == 1 && a < 16)
             ok = card->has_key[a] = parse_hex(tok[2], card->key_a[a], 6) == 6;
+        else if (n == 2 && !strcasecmp(tok[0], "emulation"))
+            ok = (card->emulation = !strcasecmp(tok[1], "on-card") ? 1 : !strcasecmp(tok[1], "host-side") ? 2 : 0) != 0;
         else if (n == 4 && !strcasecmp(tok[0], "block") && sscanf(tok[1], "%u", &a) == 1 && a < 16 &&
                  sscanf(tok[2], "%u", &b) == 1 && b < 4)
             ok = parse_hex(tok[3], card->blocks[a][b], 16) == 16;

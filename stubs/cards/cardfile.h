@@ -15,6 +15,9 @@
  *                                       (block numbers relative to the sector); unlisted blocks
  *                                       are zeros; a sector without a `sector` line refuses
  *                                       every key
+ *     emulation <on-card|host-side>     Mifare Classic: the sectors open only while the reader's
+ *                                       Mifare emulation is in that mode (the Omnikey's on-card
+ *                                       emulation enabled or disabled); without it, in either
  *     app <aid 6 hex> <key 32 hex>      DESFire: application with id <aid> (the 24-bit value as
  *                                       the C# uint, written big-endian, e.g. id 0xF51230 ->
  *                                       `app F51230`) and AES key 0
@@ -50,6 +53,7 @@ typedef struct
     int has_key[CARD_SECTORS];
     uint8_t key_a[CARD_SECTORS][6];
     uint8_t blocks[CARD_SECTORS][4][16];
+    int emulation; /* 0 either mode, 1 on-card, 2 host-side */
     int napps;
     df_app apps[MAX_APPS];
 } card_data;

@@ -30,7 +30,9 @@
  *    After authentication the card keeps the CMAC chaining vector: every command's CMAC advances
  *    it, plain and MACed answers carry the first 8 bytes of the CMAC over data + status 00,
  *    enciphered answers are AES-CBC of data + CRC32 (over data + status 00) + zero padding.
- *  - SCardControl of the Omnikey emulation-mode code 0x313234 succeeds.
+ *  - SCardControl of the Omnikey emulation-mode code 0x313234 sets the reader's Mifare emulation
+ *    (second input word 00: on-card, 04: host-side; on-card at start), which a card file's
+ *    `emulation` line may require before its sectors open.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -107,6 +109,7 @@ static uint8_t random_uid[4];
 static uint8_t reader_keys[2][6];
 static int reader_key_loaded[2];
 static int classic_auth_sector = -1;
+static int reader_emulation = 1;   /* the reader's Mifare emulation: 1 on-card, 2 host-side */
 static uint32_t selected_aid;
 static df_app *selected_app;
 static int auth_step;              /* 0 none, 1 waiting for the second AES frame, 2 authenticated */
@@ -502,7 +505,8 @@ static size_t apdu(const uint8_t *in, size_t n, uint8_t *out)
             return sw(out, 0, 0x67, 0x00);
         unsigned block = data[1] << 8 | data[2], sector = block / 4, slot = data[4];
         if (card.desfire || sector >= 16 || data[3] != 0x60 || slot > 1 || !reader_key_loaded[slot] ||
-            !card.has_key[sector] || memcmp(reader_keys[slot], card.key_a[sector], 6) != 0)
+            !card.has_key[sector] || memcmp(reader_keys[slot], card.key_a[sector], 6) != 0 ||
+            (card.emulation && card.emulation != reader_emulation))
             return sw(out, 0, 0x63, 0x00);
         classic_auth_sector = (int)sector;
         return sw(out, 0, 0x90, 0x00);
@@ -703,8 +707,13 @@ EXPORT int32_t SCardControl(uintptr_t card_handle, uint32_t code, const int32_t 
         rc = SCARD_W_REMOVED_CARD;
     else if (code != EMULATION_MODE_CONTROL_CODE)
         rc = SCARD_E_UNSUPPORTED_FEATURE;
+    else if (!in || in_size < 8)
+        rc = SCARD_E_INVALID_PARAMETER;
     else
+    {
+        reader_emulation = in[1] == 0x04 ? 2 : 1;
         *returned = 0;
+    }
     pthread_mutex_unlock(&lock);
     return rc;
 }
