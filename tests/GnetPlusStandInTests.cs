@@ -174,6 +174,22 @@ namespace FensaRix.Selvovan.Reader.Tests
             }
         }
 
+        [Fact]
+        public void AnUnansweredBlockReadIsATimeoutError()
+        {
+            using (GnetPlusStandIn standIn = new GnetPlusStandIn())
+            {
+                GnetPlusManager manager = this.Connect(standIn);
+                File.WriteAllText(standIn.CardFile, Card);
+                manager.SelectCard();
+                this.Events.Expect("CardSelected 44332211");
+                standIn.StopReader();
+                manager.ReadBlock(this.Events.Selected, 1, 2, null);
+                this.Events.Expect("ReadError Timeout");
+                manager.Stop(true);
+            }
+        }
+
         /// <summary>
         /// The reader lacks the sector's key at first: the read saves the given key to it and
         /// retries, and later reads of that sector need no key.

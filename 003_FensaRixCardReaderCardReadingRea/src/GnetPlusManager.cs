@@ -340,9 +340,10 @@ namespace FensaRix.CardReader.CardReading.Reader.GigaTms {
             PortNames = portnames;
             PortSpeeds = baudrates;
 
-            if (PortNames == null || PortNames.Length < 0) {
+            if (PortNames == null || PortNames.Length < 1) {
                 Close();
                 ComPortEvent(GnetPlusComPortEventType.NoReaderFound, null, 0);
+                return;
             }
 
             if (IsOpen) {
@@ -911,6 +912,7 @@ namespace FensaRix.CardReader.CardReading.Reader.GigaTms {
         /// Clears all keys stored in the reader and disables automatic key usage
         /// </summary>
         public void ClearReaderKeys() {
+            RestartReadTimeoutTimer();
             LargeReadStep = LargeReadStepEnum.ClearKeys;
             SmallReadStep = SmallReadStepEnum.Off;
             ClearSectorId = 0;
@@ -1084,8 +1086,8 @@ namespace FensaRix.CardReader.CardReading.Reader.GigaTms {
         /// </summary>
         private void TimeOutTimer_Elapsed(Object sender, ElapsedEventArgs e) {
             Log.Log.Write(this, "Got time out in state " + LargeReadStep);
-            // These values are taken before the state is reset. Timeouts during a card read end
-            // silently here; no read error is sent.
+            // These values are taken before the state is reset. A timeout during a card read is
+            // reported as a read error, which also re-arms card detection.
             bool readingCard = IsReadingCard;
             StopReadTimeoutTimer();
             LargeReadStepEnum prevState = LargeReadStep;
@@ -1131,6 +1133,8 @@ namespace FensaRix.CardReader.CardReading.Reader.GigaTms {
                     //Failed or are sent already?
                     ReaderEvent(GnetPlusReaderEventType.KeysDeletedFailed);
                 }
+            } else {
+                SetReadError(ReadError.Timeout);
             }
         }
 
