@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
 using FensaRix.CardReader.CardReading.CardType.UnknownCard;
@@ -98,6 +99,43 @@ namespace FensaRix.Selvovan.Reader.Tests
             Assert.Null(Field<object>("CurrentRegistrationManager"));
         }
 
+        /// <summary>
+        /// Cancel is clicked while a registration callback holds the registration lock and waits
+        /// for the window in Invoke: the registration stops, and neither side waits for ever.
+        /// </summary>
+        [Fact]
+        public void CancellingWhileACallbackWaitsForTheWindowStopsTheRegistration()
+        {
+            CardRegistratorManager manager = (CardRegistratorManager)FormatterServices.GetUninitializedObject(typeof(CardRegistratorManager));
+            typeof(MainForm).GetField("CurrentRegistrationManager", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this.Form, manager);
+            Thread callback = new Thread(() => this.Form.OnSetRegistrationStep(manager, 1)) { IsBackground = true };
+            callback.Start();
+            Thread.Sleep(500);
+
+            // A window thread that waits for the lock is interrupted, failing the test.
+            Thread window = Thread.CurrentThread;
+            using (new System.Threading.Timer(state => window.Interrupt(), null, 5000, Timeout.Infinite))
+            {
+                Call(this.Form, "ButtonCancelRegistration_Click", null, EventArgs.Empty);
+                for (DateTime end = DateTime.Now.AddSeconds(3); callback.IsAlive && DateTime.Now < end; Thread.Sleep(10))
+                {
+                    Application.DoEvents();
+                }
+            }
+
+            Assert.False(callback.IsAlive);
+            Assert.Null(Field<object>("CurrentRegistrationManager"));
+        }
+
+        [Fact]
+        public void CopyingAnEmptyStatusLogLeavesTheWindowRunning()
+        {
+            using (StatusLog log = new StatusLog(new StatusLogItem[0]))
+            {
+                Call(log, "ButtonCopy_Click", null, EventArgs.Empty);
+            }
+        }
+
         [Fact]
         public void TheChosenLanguageIsStored()
         {
@@ -125,15 +163,22 @@ namespace FensaRix.Selvovan.Reader.Tests
         [Fact]
         public void StartAtLoginWritesAndRemovesTheRunEntry()
         {
-            RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            // The Run key is opened for each look, as the window opens and closes it for each write.
+            Func<object> runEntry = () =>
+            {
+                using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    return run.GetValue("FensaRixSir");
+                }
+            };
             bool wasOn = Field<ToolStripMenuItem>("MenuSettingsStartAtLogin").Checked;
 
             Call(this.Form, "MenuSettingsStartAtLogin_Click", null, EventArgs.Empty);
-            Assert.Equal(wasOn ? null : Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "SirStarter.exe") + " /hidden /delay=30", run.GetValue("FensaRixSir"));
+            Assert.Equal(wasOn ? null : Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "SirStarter.exe") + " /hidden /delay=30", runEntry());
             Assert.Equal(wasOn ? "0" : "1", RegistryHelper.GetValue("AutoStart"));
 
             Call(this.Form, "MenuSettingsStartAtLogin_Click", null, EventArgs.Empty);
-            Assert.Equal(!wasOn, run.GetValue("FensaRixSir") == null);
+            Assert.Equal(!wasOn, runEntry() == null);
         }
 
         private void SignIn(string name, string password)

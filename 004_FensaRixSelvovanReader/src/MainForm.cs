@@ -638,15 +638,16 @@ namespace FensaRix.Selvovan.Reader
             {
                 // Autostart uses the per-user Run key, so no elevation is needed. Errors are
                 // swallowed, and the menu check mark may then not match the registry.
-                RegistryKey RunKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-
-                if (this.MenuSettingsStartAtLogin.Checked)
+                using (RegistryKey RunKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 {
-                    RegistryHelper.SetValue(RunKey, MainForm.RegisterNameAutoStartSir, this.AutostartPathString);
-                }
-                else
-                {
-                    RegistryHelper.DeleteValue(RunKey, MainForm.RegisterNameAutoStartSir);
+                    if (this.MenuSettingsStartAtLogin.Checked)
+                    {
+                        RegistryHelper.SetValue(RunKey, MainForm.RegisterNameAutoStartSir, this.AutostartPathString);
+                    }
+                    else
+                    {
+                        RegistryHelper.DeleteValue(RunKey, MainForm.RegisterNameAutoStartSir);
+                    }
                 }
             }
             catch (Exception)
@@ -673,7 +674,10 @@ namespace FensaRix.Selvovan.Reader
                 {
                     // A missing value throws on ToString and is returned as "", which never equals
                     // AutostartPathString, so the entry is rewritten.
-                    return (string)RegistryHelper.GetValue(Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"), MainForm.RegisterNameAutoStartSir).ToString();
+                    using (RegistryKey RunKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                    {
+                        return (string)RegistryHelper.GetValue(RunKey, MainForm.RegisterNameAutoStartSir).ToString();
+                    }
                 }
                 catch (Exception)
                 {
@@ -982,13 +986,24 @@ namespace FensaRix.Selvovan.Reader
         /// </summary>
         private void OnStopCardRegistration()
         {
-            // Invoke blocks until StopCardRegistration has run on the UI thread while this thread
-            // still holds the lock. Callers on the UI thread re-enter the same Monitor, which is
-            // reentrant.
-            lock (this.RegistrationMutex)
+            // This runs on the UI thread, which a manager callback holding the lock may be waiting
+            // for in Invoke. Then the stop is queued behind that call instead of waiting for the
+            // lock, which the callback frees once its call has run.
+            if (!System.Threading.Monitor.TryEnter(this.RegistrationMutex))
             {
+                this.BeginInvoke(new StopCardRegistrationDelegate(this.OnStopCardRegistration));
+                return;
+            }
+
+            try
+            {
+                // Invoke runs StopCardRegistration at once on the UI thread while the lock is held.
                 StopCardRegistrationDelegate d = new StopCardRegistrationDelegate(this.StopCardRegistration);
                 this.Invoke(d);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this.RegistrationMutex);
             }
         }
 

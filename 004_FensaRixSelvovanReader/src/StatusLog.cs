@@ -77,8 +77,10 @@ namespace FensaRix.Selvovan.Reader
                 sb.Append(System.Environment.NewLine);
             }
 
-            // The clipboard needs an STA thread, which the UI thread of Windows Forms provides.
-            Clipboard.SetText(sb.ToString());
+            // The clipboard needs an STA thread, which the UI thread of Windows Forms provides. It
+            // takes no empty text, so an empty log copies nothing.
+            if (sb.Length > 0)
+                Clipboard.SetText(sb.ToString());
         }
 
         protected override void Dispose(bool disposing)
