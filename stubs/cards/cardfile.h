@@ -15,9 +15,10 @@
  *                                       (block numbers relative to the sector); unlisted blocks
  *                                       are zeros; a sector without a `sector` line refuses
  *                                       every key
- *     emulation <on-card|host-side>     Mifare Classic: the sectors open only while the reader's
- *                                       Mifare emulation is in that mode (the Omnikey's on-card
- *                                       emulation enabled or disabled); without it, in either
+ *     emulation <on-card|host-side>     Mifare Classic on the PC/SC stand-in: the sectors open
+ *                                       only while the reader's Mifare emulation is in that mode
+ *                                       (the Omnikey's on-card emulation enabled or disabled);
+ *                                       without it, in either
  *     app <aid 6 hex> <key 32 hex>      DESFire: application with id <aid> (the 24-bit value as
  *                                       the C# uint, written big-endian, e.g. id 0xF51230 ->
  *                                       `app F51230`) and AES key 0
