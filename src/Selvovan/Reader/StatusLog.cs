@@ -85,7 +85,7 @@ namespace FensaRix.Selvovan.Reader
 
         protected override void Dispose(bool disposing)
         {
-            // Nothing in the designer code shown assigns components, so it can be null here.
+            // Nothing in the designer code assigns components, so it can be null here.
             if (disposing && components != null)
             {
                 components.Dispose();
