@@ -423,7 +423,7 @@ namespace FensaRix.CardReader.CardReading.Reader.GigaTms {
                     Log.Log.Write(this,
                         "Trying to autodetecting on " + PortNames[AutoDetectingPortNameId] +
                         ":" + PortSpeeds[AutoDetectingPortSpeeId] +
-                        " Try: " + (1 + AutoDetectingCount) + "/" + 3);
+                        " Try: " + (1 + AutoDetectingCount) + "/" + AutoDetectingTriesToDo);
 
 
                     if (Open(PortNames[AutoDetectingPortNameId], PortSpeeds[AutoDetectingPortSpeeId])) {

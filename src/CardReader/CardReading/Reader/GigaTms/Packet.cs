@@ -25,7 +25,7 @@ namespace FensaRix.CardReader.CardReading.Reader.GigaTms {
         public byte[] RawPacketData {
             get {
                 byte[] arr = new byte[4 + DataLength + 2];
-                arr[0] = 0x01;
+                arr[0] = PacketReader.StartOfHeader;
                 arr[1] = Address;
                 arr[2] = Command;
                 // The length is one byte, so data longer than 255 bytes would be truncated here.
