@@ -392,13 +392,13 @@ namespace FensaRix.CardReader.CardReading
             // authenticated lookup. randomUidRead becomes true only when the two values differ.
             if (this.CouldBeRandomUid(cardHandler, uid))
             {
-                long uid2 = uid;
-                if (this.TryReadRandomUid(reader, cardHandler, ref uid2))
+                long randomUid = uid;
+                if (this.TryReadRandomUid(reader, cardHandler, ref randomUid))
                 {
-                    if (uid != uid2)
+                    if (uid != randomUid)
                     {
                         randomUidRead = true;
-                        uid = uid2;
+                        uid = randomUid;
                     }
                 }
             }
@@ -437,7 +437,6 @@ namespace FensaRix.CardReader.CardReading
 
                 while (true)
                 {
-                    job = null;
                     job = icr.GetNextJob();
                     if (job.Type == CardReadingJob.JobType.VerifyAuthentication)
                     {
@@ -1137,9 +1136,9 @@ namespace FensaRix.CardReader.CardReading
         {
             // The state is checked before the timer stops, so a tick that arrives after reading
             // has ended raises no timeout.
-            bool wasRead = IsReadingCard;
+            bool wasReading = IsReadingCard;
             StopReadTimeoutTimer();
-            if (wasRead)
+            if (wasReading)
             {
                 SetReadError(ReadError.Timeout);
             }
