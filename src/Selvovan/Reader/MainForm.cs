@@ -638,7 +638,7 @@ namespace FensaRix.Selvovan.Reader
             {
                 // Autostart uses the per-user Run key, so no elevation is needed. Errors are
                 // swallowed, and the menu check mark may then not match the registry.
-                using (RegistryKey RunKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                using (RegistryKey RunKey = Registry.CurrentUser.CreateSubKey(MainForm.RegisterAutostartPath))
                 {
                     if (this.MenuSettingsStartAtLogin.Checked)
                     {
@@ -674,9 +674,9 @@ namespace FensaRix.Selvovan.Reader
                 {
                     // A missing value throws on ToString and is returned as "", which never equals
                     // AutostartPathString, so the entry is rewritten.
-                    using (RegistryKey RunKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                    using (RegistryKey RunKey = Registry.CurrentUser.CreateSubKey(MainForm.RegisterAutostartPath))
                     {
-                        return (string)RegistryHelper.GetValue(RunKey, MainForm.RegisterNameAutoStartSir).ToString();
+                        return RegistryHelper.GetValue(RunKey, MainForm.RegisterNameAutoStartSir).ToString();
                     }
                 }
                 catch (Exception)
@@ -808,25 +808,25 @@ namespace FensaRix.Selvovan.Reader
                     {
                         if (MainForm.ReaderConnectionStatus.Unknown == LastScanReaderConnectionStatus)
                         {
-                            this.MainNotifyIcon.ShowBalloonTip(NewDeviceSearchDelay, StringResources.LoadString("NotifyNoReaderTitle"), StringResources.LoadString("NotifyNoReader"), ToolTipIcon.Error);
+                            this.MainNotifyIcon.ShowBalloonTip(5000, StringResources.LoadString("NotifyNoReaderTitle"), StringResources.LoadString("NotifyNoReader"), ToolTipIcon.Error);
                         }
 
                         else if (LastScanReaderConnectionStatus != MainForm.ReaderConnectionStatus.NoReaderConnected)
                         {
-                            this.MainNotifyIcon.ShowBalloonTip(NewDeviceSearchDelay, StringResources.LoadString("NotifyReaderDisconnectedTitle"), StringResources.LoadString("NotifyReaderDisconnected"), ToolTipIcon.Warning);
+                            this.MainNotifyIcon.ShowBalloonTip(5000, StringResources.LoadString("NotifyReaderDisconnectedTitle"), StringResources.LoadString("NotifyReaderDisconnected"), ToolTipIcon.Warning);
                         }
                     }
                     else if (currentReaderConnectionStatus == MainForm.ReaderConnectionStatus.CardReaderConnected)
                     {
-                        this.MainNotifyIcon.ShowBalloonTip(NewDeviceSearchDelay, StringResources.LoadString("NotifyReaderFoundTitle"), StringResources.LoadString("NotifyReaderFound"), ToolTipIcon.Info);
+                        this.MainNotifyIcon.ShowBalloonTip(5000, StringResources.LoadString("NotifyReaderFoundTitle"), StringResources.LoadString("NotifyReaderFound"), ToolTipIcon.Info);
                     }
                     else if (currentReaderConnectionStatus == MainForm.ReaderConnectionStatus.FingerReaderConnected)
                     {
-                        this.MainNotifyIcon.ShowBalloonTip(NewDeviceSearchDelay, StringResources.LoadString("NotifyFingerReaderFoundTitle"), StringResources.LoadString("NotifyFingerReaderFound"), ToolTipIcon.Info);
+                        this.MainNotifyIcon.ShowBalloonTip(5000, StringResources.LoadString("NotifyFingerReaderFoundTitle"), StringResources.LoadString("NotifyFingerReaderFound"), ToolTipIcon.Info);
                     }
                     else
                     {
-                        this.MainNotifyIcon.ShowBalloonTip(NewDeviceSearchDelay, StringResources.LoadString("NotifyCardFingerReaderFoundTitle"), StringResources.LoadString("NotifyCardFingerReaderFound"), ToolTipIcon.Info);
+                        this.MainNotifyIcon.ShowBalloonTip(5000, StringResources.LoadString("NotifyCardFingerReaderFoundTitle"), StringResources.LoadString("NotifyCardFingerReaderFound"), ToolTipIcon.Info);
                     }
                 }
 
@@ -1120,7 +1120,7 @@ namespace FensaRix.Selvovan.Reader
                 SetLabelStatus("StatusLabelFingerReadingMismatch");
                 PictureBoxFinger.Image = RegisterDoneBitmap;
 
-                MainNotifyIcon.ShowBalloonTip(NewDeviceSearchDelay, StringResources.LoadString("NotifyFingerReadMismatchTitle"), StringResources.LoadString("NotifyFingerReadMismatchMessage"), ToolTipIcon.Error);
+                MainNotifyIcon.ShowBalloonTip(5000, StringResources.LoadString("NotifyFingerReadMismatchTitle"), StringResources.LoadString("NotifyFingerReadMismatchMessage"), ToolTipIcon.Error);
                 LatestCard = null;
             }
             else if (RegisterResult.Failed == result)
@@ -1502,17 +1502,17 @@ namespace FensaRix.Selvovan.Reader
         {
             int h = image.Height;
             int w = image.Width;
-            Bitmap newBitmap1 = new Bitmap(w, h);
+            Bitmap newBitmap = new Bitmap(w, h);
 
-            using (Graphics graphics1 = Graphics.FromImage(newBitmap1))
+            using (Graphics graphics = Graphics.FromImage(newBitmap))
             {
                 Brush aBrush = new SolidBrush(Color.Black);
 
-                graphics1.DrawImage(image, 0, 0, image.Width, image.Height);
-                graphics1.DrawRectangle(new Pen(aBrush), 0, 0, w - 1, h - 1);
+                graphics.DrawImage(image, 0, 0, image.Width, image.Height);
+                graphics.DrawRectangle(new Pen(aBrush), 0, 0, w - 1, h - 1);
             }
 
-            return newBitmap1;
+            return newBitmap;
         }
 
         #region Static methods
@@ -1589,9 +1589,8 @@ namespace FensaRix.Selvovan.Reader
         }
 
         /// <summary>
-        /// Each pixel becomes a weighted sum of R, G and B scaled by gamma. The red weight is the
-        /// 0.3 value of GammaWaiting. For example, (200, 100, 50) with gamma 0.5 gives (60 + 59 +
-        /// 5.5) * 0.5 = 62.
+        /// Each pixel becomes a weighted sum of R, G and B scaled by gamma. For example,
+        /// (200, 100, 50) with gamma 0.5 gives (60 + 59 + 5.5) * 0.5 = 62.
         /// </summary>
         public Bitmap ConvertToGrayscale(Bitmap source, double gamma)
         {
@@ -1604,7 +1603,7 @@ namespace FensaRix.Selvovan.Reader
                     Color pixel = source.GetPixel(x, y);
                     // The weights add up to 1.0, so white gives 255 * gamma. Gamma must stay at or
                     // below 1, or values over 255 make Color.FromArgb throw.
-                    int n = (int)(((pixel.R * MainForm.GammaWaiting) + (pixel.G * 0.59) + (pixel.B * 0.11)) * gamma);
+                    int n = (int)(((pixel.R * 0.3) + (pixel.G * 0.59) + (pixel.B * 0.11)) * gamma);
                     grayScale.SetPixel(x, y, Color.FromArgb(n, n, n));
                 }
             }
@@ -2723,7 +2722,7 @@ namespace FensaRix.Selvovan.Reader
                     }
                     message = message.Replace("[[accountinfo]]", accountInfo);
 
-                    this.MainNotifyIcon.ShowBalloonTip(NewDeviceSearchDelay, StringResources.LoadString(titleStringName), message, icon);
+                    this.MainNotifyIcon.ShowBalloonTip(5000, StringResources.LoadString(titleStringName), message, icon);
                 }
                 catch (Exception) { ; }
             }
