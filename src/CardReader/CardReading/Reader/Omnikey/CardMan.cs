@@ -435,7 +435,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         {
             byte[] receiveBuffer = new byte[100];
             byte[] sendBytes = new byte[5];
-            uint bnr = sector * 4 + block;
+            uint bnr = sector * NativeWin32Functions.MIFARE_BLOCKS_PER_SECTOR + block;
             sendBytes[0] = 255; // Class
             sendBytes[1] = 0xB0; // Instruction ; READ BINARY
             sendBytes[2] = (byte)((bnr >> 8) & 0xFF);
@@ -658,12 +658,12 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
         /// otherwise. It then polls every 50 ms until the reader reports a card present again, and
         /// returns -1 once timeout_ms has passed. A timeout of 0 or less skips the wait.
         /// </summary>
-        public int Set5x21ReaderMifareEmulationMode(nint cardHandle, ExpectedCardReaderMifareEmulationMode mode, int timeout_ms = 3000)
+        public int Set5x21ReaderMifareEmulationMode(nint cardHandle, ExpectedCardReaderMifareEmulationMode mode, int timeout_ms = NativeWin32Functions.DEFAULT_TIMEOUT_SET_MODE)
         {
             int[] cardManCmd = new int[8]; // CardManMifareEmulationCmd
             int[] cardManResponse = new int[8];
-            cardManCmd[0] = 0x04;
-            cardManCmd[1] = mode == ExpectedCardReaderMifareEmulationMode.MifareNextPrefered ? 0x00 : 0x04; // Next : Plus
+            cardManCmd[0] = NativeWin32Functions.MIFARE_EMULATION_MASK;
+            cardManCmd[1] = mode == ExpectedCardReaderMifareEmulationMode.MifareNextPrefered ? NativeWin32Functions.ONCARD_MIFARE_EMULATION_ENABLED : NativeWin32Functions.ONCARD_MIFARE_EMULATION_DISABLED; // Next : Plus
             const uint SET_READER_EMULATION_MODE = 0x313234;
             int bytesReturned = 0;
             int result = NativeWin32Functions.SCardControl(cardHandle, SET_READER_EMULATION_MODE, cardManCmd, 8, cardManResponse, 0, ref bytesReturned);
@@ -806,10 +806,9 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
                 return;
             }
 
-            Reader.CardMan.CardHandle cHandle = result;
             if (Listener != null)
             {
-                Listener.ReaderEvent_CardSelected(this, cHandle);
+                Listener.ReaderEvent_CardSelected(this, result);
             }
         }
 
@@ -824,7 +823,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
             if (cHandle.LatestAthenticatedSector != sectorId)
             {
                 AuthenticationResult authResult =
-                    Authenticate(cHandle, (uint) (sectorId * 4), key.Key);
+                    Authenticate(cHandle, (uint) (sectorId * NativeWin32Functions.MIFARE_BLOCKS_PER_SECTOR), key.Key);
                 if (authResult == AuthenticationResult.CardRemoved)
                 {
                     NotifyReadError(ReadError.NoCard);
@@ -842,7 +841,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
             }
 
             // A classic block is 16 bytes, so Le is 16.
-            byte[] data = new byte[16];
+            byte[] data = new byte[NativeWin32Functions.MIFARE_BYTES_PER_BLOCK];
             if (ReadBlock(cHandle.HandleCard, (UInt32)sectorId, (UInt32)blockId, data) < 0)
             {
                 NotifyReadError(ReadError.NoCard);
@@ -851,7 +850,6 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
 
             if (Listener != null)
             {
-                long mid = cardHandler.GetMifareId();
                 Listener.ReaderEvent_BlockRead(this, sectorId, blockId, data);
             }
         }

@@ -569,24 +569,24 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
 
                 List<byte> file_data = new List<byte>();
                 
-                int _communication_type = 0;
+                int chunk_size = 0;
                 if (encrypted)
                 {
-                    _communication_type = 12;
+                    chunk_size = 12;
                 }
                 else
                 {
-                    _communication_type = 8;
+                    chunk_size = 8;
                 }
 
-                int tot_length = _communication_type;
+                int tot_length = chunk_size;
                 int offset = 0;
                 while (offset < file_length)
                 {
                     uint toffset = (uint)(0x007fffff & offset);
                     tot_length = file_length - offset;
-                    if (tot_length > _communication_type)
-                        tot_length = _communication_type;
+                    if (tot_length > chunk_size)
+                        tot_length = chunk_size;
 
                     List<byte> parameters = new List<byte>();
                     parameters.Add(file_id);
@@ -773,13 +773,13 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
 
                 uint receive_buffer_length = (uint)receive_buffer.Length;
 
-                IntPtr t0_pci = CardMan.GetPciT1(); 
+                IntPtr t1_pci = CardMan.GetPciT1(); 
 
-                int ret = NativeWin32Functions.SCardTransmit(Handle, t0_pci, send_buffer, (uint)send_buffer.Length, null, receive_buffer, ref receive_buffer_length);
+                int ret = NativeWin32Functions.SCardTransmit(Handle, t1_pci, send_buffer, (uint)send_buffer.Length, null, receive_buffer, ref receive_buffer_length);
 
                 // This return code is treated as card removal and is thrown past every catch that
                 // rethrows CardRemovedException.
-                if (ret == -2146434967)
+                if (ret == NativeWin32Functions.SCARD_W_REMOVED_CARD)
                 {
                     throw new CardRemovedException();
                 }

@@ -169,7 +169,7 @@ namespace FensaRix.CardReader.CardReading.Reader.Omnikey
 
             public SCARD_IO_REQUEST()
             {
-                dwProtocol = (uint)0;
+                dwProtocol = 0;
             }
         }
 
